@@ -63,10 +63,6 @@ namespace Forms.Mvc.Helpers
 
             return castModel;
         }
-        public static string NameOf<TModel, TProperty>(this HtmlHelper<BindableList<TModel>> htmlHelper, Expression<Func<TModel, TProperty>> expression)
-        {
-            return ReflectionUtils.GetFullPropertyName(expression);
-        }
         public static string NameOf<TModel, TProperty>(this HtmlHelper<BindableObject<TModel>> htmlHelper, Expression<Func<TModel, TProperty>> expression)
         {
             return ReflectionUtils.GetFullPropertyName(expression);

@@ -12,7 +12,7 @@ namespace Forms.Mvc.Helpers
     /// properties. Every lookup reads the per-request registry stored under
     /// "_bindablePathDictionary" in HttpContext.Items.
     /// </summary>
-    public static class FormBinderHelpers
+    public static partial class FormBinderHelpers
     {
         #region GetBindableFor
 

@@ -13,7 +13,7 @@ namespace Forms.Mvc.Helpers
 	/// Extension methods for Razor views. Their state lives in HttpContext.Items, so the values
 	/// seen here last only for the current request.
 	/// </summary>
-	public static class FormBinderHelpers
+	public static partial class FormBinderHelpers
 	{
 		/// <summary>
 		/// Opens a client-bound form over a single record. The returned factory is what the Bind

@@ -1,7 +1,5 @@
 using Forms.FormBinders;
-using Forms.Mvc.Elements;
 using Forms.Mvc.FormBinders;
-using Forms.Mvc.Html;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;

@@ -116,6 +116,8 @@ namespace Forms.Mvc.ModelBinders
                     _fullPath = JsonConvert.DeserializeObject<string>(controllerContext.RequestContext.HttpContext.Request.Form[wasFoundKey]);
                     _rawValue = controllerContext.RequestContext.HttpContext.Request.Form[helperValueKey];
                     isVisible = bool.Parse(controllerContext.RequestContext.HttpContext.Request.Form[wasFoundVisibilityKey]);
+                    // The value this parameter takes is no longer unused.
+                    getUnusedBin().Remove(_fullPath);
                     object result = null;
                     // The success flag is ignored. When conversion fails the parameter is bound as
                     // null.
@@ -163,7 +165,8 @@ namespace Forms.Mvc.ModelBinders
             private object convertToBindableObject(Type binder)
             {
                 object result;
-                var concreteType = binder;
+                // A BindableObject<T> parameter is built over its T, like the list twin below.
+                var concreteType = IsSameAsGenericType(typeof(BindableObject<>), binder) ? binder.GetGenericArguments()[0] : binder;
                 var constructor = _cachedDelegatesForBindableObjects.GetOrAdd(concreteType, (type) =>
                 {
                     return typeof(JsonModelBinder).GetMethod("CreateBindableObject", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(type);
@@ -335,6 +338,29 @@ namespace Forms.Mvc.ModelBinders
                     _context = (BindingContext)controllerContext.RequestContext.HttpContext.Items["_bindablePathDictionary"];
 
                 }
+            }
+
+            /// <summary>
+            /// Every "_view.{key}" value posted with the request, keyed by its posted full path.
+            /// The first binder of a request fills it from the form; each binder then takes out the
+            /// value it binds, so views find the rest through GetBindableFor.
+            /// </summary>
+            private IDictionary<string, DynamicJsonObject> getUnusedBin()
+            {
+                var items = controllerContext.RequestContext.HttpContext.Items;
+                if (!items.Contains("_unusedBindabBin"))
+                {
+                    var form = controllerContext.RequestContext.HttpContext.Request.Form;
+                    var unusedBin = new Dictionary<string, DynamicJsonObject>(StringComparer.OrdinalIgnoreCase);
+                    foreach (var valueKey in form.AllKeys.Where(q => q != null && q.StartsWith("_view.", StringComparison.OrdinalIgnoreCase)
+                        && !q.EndsWith(".fullpath", StringComparison.OrdinalIgnoreCase) && !q.EndsWith(".visible", StringComparison.OrdinalIgnoreCase)))
+                    {
+                        var fullPath = JsonConvert.DeserializeObject<string>(form[valueKey + ".fullpath"]);
+                        unusedBin[fullPath] = new DynamicJsonObject(form[valueKey], fullPath, valueKey.Substring("_view.".Length), bool.Parse(form[valueKey + ".visible"]));
+                    }
+                    items.Add("_unusedBindabBin", unusedBin);
+                }
+                return (IDictionary<string, DynamicJsonObject>)items["_unusedBindabBin"];
             }
 
             private static Type GetInterfaceGenericParameterTypeIf(Type actual, Type expected)

@@ -297,7 +297,7 @@ namespace Forms.Mvc.Razor
         /// <summary>
         /// Hides the base ViewBag with the JSON- and bindable-aware wrapper.
         /// </summary>
-        public object ViewBag
+        public new dynamic ViewBag
         {
             get 
             {

@@ -1,0 +1,8 @@
+namespace Forms.Mvc.FormBinders
+{
+    public enum HttpVerb
+    {
+        Get,
+        Post
+    }
+}

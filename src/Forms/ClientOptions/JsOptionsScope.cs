@@ -1,0 +1,8 @@
+namespace Forms.ClientOptions
+{
+    public enum JsOptionsScope
+    {
+        Global,
+        Local
+    }
+}
