@@ -9,7 +9,6 @@ namespace Forms.Mvc.Tests
 {
     public class CoreTests
     {
-        public class Address { public string City { get; set; } }
         public class Person { public Address Address { get; set; } public List<Address> Items { get; set; } }
 
         public Person Model { get; set; }
