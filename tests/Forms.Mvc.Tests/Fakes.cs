@@ -58,6 +58,7 @@ namespace Forms.Mvc.Tests
         public override HttpRequestBase Request { get { return _request; } }
         public override HttpResponseBase Response { get { return _response; } }
         public override HttpServerUtilityBase Server { get { return _server; } }
+        public override object GetService(Type serviceType) { return null; }
     }
 
     public class OrdersController : Controller { }
