@@ -41,32 +41,37 @@ namespace Forms.FormBinders
 
         public ElementRenderer<TModel, TUnwrapped, THtml> ThenBind<P>(Expression<Func<TUnwrapped, ICollection<P>>> property)
         {
-            return bind(property, (value, path, name) => new BindableList<P>(value, path, Mappings, name, Root.IsVisible));
+            return bind(property, newList<P>);
         }
 
         public ElementRenderer<TModel, TUnwrapped, THtml> ThenBind<P>(Expression<Func<TUnwrapped, IEnumerable<P>>> property)
         {
-            return bind(property, (value, path, name) => new BindableList<P>(value, path, Mappings, name, Root.IsVisible));
+            return bind(property, newList<P>);
         }
 
         public ElementRenderer<TModel, TUnwrapped, THtml> ThenBind<P>(Expression<Func<TUnwrapped, IList<P>>> property)
         {
-            return bind(property, (value, path, name) => new BindableList<P>(value, path, Mappings, name, Root.IsVisible));
+            return bind(property, newList<P>);
         }
 
         public ElementRenderer<TModel, TUnwrapped, THtml> ThenBind<P>(Expression<Func<TUnwrapped, List<P>>> property)
         {
-            return bind(property, (value, path, name) => new BindableList<P>(value, path, Mappings, name, Root.IsVisible));
+            return bind(property, newList<P>);
         }
 
         public ElementRenderer<TModel, TUnwrapped, THtml> ThenBind<P>(Expression<Func<TUnwrapped, ISet<P>>> property)
         {
-            return bind(property, (value, path, name) => new BindableList<P>(value, path, Mappings, name, Root.IsVisible));
+            return bind(property, newList<P>);
         }
 
         public ElementRenderer<TModel, TUnwrapped, THtml> ThenBind<P>(Expression<Func<TUnwrapped, HashSet<P>>> property)
         {
-            return bind(property, (value, path, name) => new BindableList<P>(value, path, Mappings, name, Root.IsVisible));
+            return bind(property, newList<P>);
+        }
+
+        private IBindable newList<P>(IEnumerable<P> values, string path, string name)
+        {
+            return new BindableList<P>(values, path, Mappings, name, Root.IsVisible);
         }
 
         /// <summary>
