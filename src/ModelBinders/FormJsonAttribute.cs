@@ -233,7 +233,7 @@ namespace Forms.Mvc.ModelBinders
             /// are ignored instead of raising errors. The date formats are given to the converter
             /// in list order.
             /// </summary>
-            private static JsonSerializerSettings getSettings()
+            internal static JsonSerializerSettings getSettings()
             {
                 CustomUniversalDateTimeConverter datetimeConverter = new CustomUniversalDateTimeConverter()
                 {

@@ -43,6 +43,16 @@ namespace Forms.Mvc.Tests
         }
 
         [Fact]
+        public void UnusedPostedDatesReadAsTheBinderReadsThem()
+        {
+            var html = view(order, model);
+            var unused = (IDictionary<string, DynamicJsonObject>)html.ViewContext.HttpContext.Items["_unusedBindabBin"];
+            unused["order.Date"] = new DynamicJsonObject("\"01/05/2026\"", "order.Date", "Date", true);
+
+            Assert.Equal(new DateTime(2026, 5, 1, 0, 0, 0, DateTimeKind.Utc), html.GetBindableFor(m => m.Date).Value);
+        }
+
+        [Fact]
         public void ParameterlessSelectorsAndListViewsFindTheSameBindables()
         {
             var html = view(order, model);

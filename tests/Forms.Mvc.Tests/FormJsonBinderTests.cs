@@ -95,7 +95,7 @@ namespace Forms.Mvc.Tests
         }
 
         [Fact]
-        public void DatesInTheListedFormatsAndNullValuesConvert()
+        public void DatesInTheListedFormatsAndNullOrBlankValuesConvert()
         {
             var controller = Mvc.Controller(Posted("model", "{\"Number\":null,\"Date\":\"25/12/2020\"}", ""));
 
@@ -103,6 +103,8 @@ namespace Forms.Mvc.Tests
 
             Assert.Equal(new DateTime(2020, 12, 25, 0, 0, 0, DateTimeKind.Utc), order.Date);
             Assert.Equal(DateTimeKind.Utc, order.Date.Kind);
+            var blank = Mvc.Controller(Posted("model", "{\"Number\":3,\"Date\":\"\"}", ""));
+            Assert.Equal(default(DateTime), ((Order)Bind(blank, new FormJsonAttribute { IsModel = true }, "model", typeof(Order))).Date);
             Assert.Equal(0, (int)Bind(Mvc.Controller(Posted("count", "null", "Count")), new FormJsonAttribute(), "count", typeof(int)));
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
+using Forms.Mvc.ModelBinders;
 using Newtonsoft.Json;
 
 namespace Forms.FormBinders
@@ -36,7 +37,7 @@ namespace Forms.FormBinders
                 : definition == typeof(BindableList<>) ? typeof(List<>).MakeGenericType(type.GetGenericArguments()) : type.GetGenericArguments()[0];
             try
             {
-                var value = JsonConvert.DeserializeObject(RawJson, valueType);
+                var value = JsonConvert.DeserializeObject(RawJson, valueType, FormJsonAttribute.JsonModelBinder.getSettings());
                 result = isBindable ? Activator.CreateInstance(type, value, FullPath, null, Name, IsVisible) : value;
                 return true;
             }

@@ -7,8 +7,8 @@ namespace Forms.Json
 {
     /// <summary>
     /// Reads dates posted as text in any of the given formats, tried in list order, as UTC. Dates
-    /// that the reader already recognised are kept as they are, and null gives null for DateTime?
-    /// and the default for DateTime.
+    /// that the reader already recognised are kept as they are, and null or an empty string gives
+    /// null for DateTime? and the default for DateTime.
     /// </summary>
     public class CustomUniversalDateTimeConverter : JsonConverter
     {
@@ -23,7 +23,7 @@ namespace Forms.Json
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            if (reader.TokenType == JsonToken.Null)
+            if (reader.TokenType == JsonToken.Null || reader.Value as string == string.Empty)
                 return objectType == typeof(DateTime) ? (object)default(DateTime) : null;
             if (reader.Value is DateTime)
                 return reader.Value;
