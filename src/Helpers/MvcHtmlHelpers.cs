@@ -306,9 +306,7 @@ namespace Forms.Mvc.Helpers
                 var options = new JsOptions(helper.ViewContext.HttpContext.Items);
                 options.Add("Selectors", dicSelectors, JsOptionsScope.Local, false);
 
-                // The marker is recorded under the css name, while the check above uses the key.
-                // The two match only when no separate key is given.
-                helper.ViewContext.HttpContext.Items.Add(GetClassItemName(cssProperty), true);
+                helper.ViewContext.HttpContext.Items.Add(GetClassItemName(key), true);
             }
             // The class is inserted unencoded inside single quotes.
             if (encloseInAttribute)

@@ -29,6 +29,7 @@ namespace Forms.Mvc.Tests
 
             Assert.Equal("id='main'", html.SetId("main", encloseInAttribute: true).ToString());
             Assert.Equal("row", html.SetClass("row", "rows").ToString());
+            Assert.Equal("row", html.SetClass("row", "rows").ToString());
             html.SetOptions("grid", new { pageSize = 20 });
 
             var script = html.RenderJsOptions().ToString();
