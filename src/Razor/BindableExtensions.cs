@@ -122,6 +122,7 @@ namespace Forms.Mvc.Razor
         private static ViewDataDictionary CreateBindableList<T>(BindableList<T> values, ViewDataDictionary oldDictionary)
         {
             var newListViewData = new ViewDataDictionary<BindableList<T>>(values);
+            newListViewData.ModelState.Merge(oldDictionary.ModelState);
             foreach (KeyValuePair<string, object> keyValuePair in oldDictionary)
             {
                 // Add throws if the same key occurs twice. A new dictionary starts empty, so each
@@ -133,6 +134,7 @@ namespace Forms.Mvc.Razor
         private static ViewDataDictionary CreateBindableObject<T>(BindableObject<T> value, ViewDataDictionary oldDictionary)
         {
             var newObjecttViewData = new ViewDataDictionary<BindableObject<T>>(value);
+            newObjecttViewData.ModelState.Merge(oldDictionary.ModelState);
             foreach (KeyValuePair<string, object> keyValuePair in oldDictionary)
             {
                 newObjecttViewData.Add(keyValuePair.Key, keyValuePair.Value);
@@ -287,6 +289,7 @@ namespace Forms.Mvc.Razor
         }
 
         private static ViewDataDictionary populateNewViewData(ViewDataDictionary viewData, ViewDataDictionary newViewData) {
+            newViewData.ModelState.Merge(viewData.ModelState);
             foreach (KeyValuePair<string, object> keyValuePair in viewData)
             {
                 newViewData.Add(keyValuePair.Key, keyValuePair.Value);

@@ -24,7 +24,9 @@ namespace Forms.Mvc.Tests
             if (bound != null)
                 controller.HttpContext.Items["_bindablePathDictionary"] = new BindingContext { { "model", bound } };
             var page = new Page<T> { Context = controller.HttpContext };
-            ((System.Web.Mvc.WebViewPage)page).ViewData = new ViewDataDictionary(model) { { "Title", "Orders" } };
+            var viewData = new ViewDataDictionary(model) { { "Title", "Orders" } };
+            viewData.ModelState.AddModelError("Number", "A number is needed");
+            ((System.Web.Mvc.WebViewPage)page).ViewData = viewData;
             return page;
         }
 
@@ -48,6 +50,15 @@ namespace Forms.Mvc.Tests
             Assert.Equal("Orders", render<BindableList<Line>>(null, lines).ViewBag.Title);
             var missing = Assert.Throws<Exception>(() => render<BindableObject<Order>>(order));
             Assert.Equal("There is no entry for the bindable dictionary", missing.Message);
+        }
+
+        [Fact]
+        public void PagesGivenANewViewDataKeepTheControllersModelErrors()
+        {
+            var bound = new BindableObject<Order>(order, "", null, "model", true);
+
+            Assert.Equal("A number is needed", render<Order>(bound).ViewData.ModelState["Number"].Errors[0].ErrorMessage);
+            Assert.Equal("A number is needed", render<BindableObject<Order>>(order, bound).ViewData.ModelState["Number"].Errors[0].ErrorMessage);
         }
 
         [Fact]
