@@ -151,7 +151,7 @@ namespace Forms.Mvc.Helpers
 
         /// <summary>
         /// Child declared as ISet&lt;P&gt;. It resolves to the same BindableList&lt;P&gt; as
-        /// ordered lists, so set semantics are not kept in the returned wrapper.
+        /// ordered lists, which is an ISet&lt;P&gt; as well.
         /// </summary>
         public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<ICollection<T>> htmlHelper, System.Linq.Expressions.Expression<Func<T, ISet<P>>> expression)
         {

@@ -59,6 +59,7 @@ namespace Forms.Mvc.Tests
         public override HttpResponseBase Response { get { return _response; } }
         public override HttpServerUtilityBase Server { get { return _server; } }
         public override object GetService(Type serviceType) { return null; }
+        public override System.Security.Principal.IPrincipal User { get; set; }
     }
 
     public class OrdersController : Controller { }

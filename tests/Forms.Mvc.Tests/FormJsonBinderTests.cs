@@ -108,6 +108,26 @@ namespace Forms.Mvc.Tests
             Assert.Equal(0, (int)Bind(Mvc.Controller(Posted("count", "null", "Count")), new FormJsonAttribute(), "count", typeof(int)));
         }
 
+        public class SetsController : Controller
+        {
+            public ISet<string> Tags;
+            public ActionResult Sets([FormJson] ISet<string> tags) { Tags = tags; return null; }
+        }
+
+        [Fact]
+        public void ASetParameterTakesThePostedItemsThroughTheActionInvoker()
+        {
+            var posted = Mvc.Controller(Posted("tags", "[\"red\",\"blue\"]", "Tags"));
+            var controller = new SetsController { ValidateRequest = false, ValueProvider = new RouteDataValueProvider(posted) };
+            controller.ControllerContext = new ControllerContext(posted.HttpContext, posted.RouteData, controller);
+
+            Assert.True(new ControllerActionInvoker().InvokeAction(controller.ControllerContext, "Sets"));
+            Assert.Equal(new[] { "red", "blue" }, controller.Tags);
+            Assert.False(controller.Tags.Add("red"));
+            Assert.True(controller.Tags.Add("green"));
+            Assert.Equal(3, controller.Tags.Count);
+        }
+
         [Fact]
         public void AChildActionTakesTheWrapperFromItsRouteValues()
         {
