@@ -3,6 +3,7 @@ namespace Forms.Mvc.Helpers
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Text.RegularExpressions;
     using System.Web.Mvc;
     using Forms.FormBinders;
     using Forms.Reflection;
@@ -39,13 +40,13 @@ namespace Forms.Mvc.Helpers
             if (bindables.ContainsKey(localname))
                 return bindables[localname] as BindableList<T>;
 
-            // Replace strips every "Model." in the path, not only a leading one. So "Model.Items"
-            // becomes "Items", the form used as a key in the unused-bindable store.
-            var fullpath = ReflectionUtils.GetFullPropertyName(selectorExpression).Replace("Model.", string.Empty);
+            // The leading "Model." is stripped, so "Model.Items" becomes "Items", the form used as
+            // a key in the unused-bindable store.
+            var fullpath = Regex.Replace(ReflectionUtils.GetFullPropertyName(selectorExpression), @"^Model\.", string.Empty);
             var unusedbindables = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            // The indexer throws KeyNotFoundException when the path is absent. Unlike the other
-            // GetBindableFor overloads, nothing guards this lookup.
-            dynamic jsonb = unusedbindables[fullpath];
+            // Like the other GetBindableFor overloads, a path missing from the store, or a missing
+            // store, goes on to ViewData.
+            dynamic jsonb = unusedOrViewData(htmlHelper, unusedbindables, fullpath, localname);
             // The conversion from DynamicJsonObject is resolved at runtime through dynamic
             // dispatch. A missing conversion surfaces as a runtime binder error, not a compile
             // error.
@@ -71,9 +72,9 @@ namespace Forms.Mvc.Helpers
             if (bindables.ContainsKey(localname))
                 return bindables[localname] as BindableList<T>;
 
-            var fullpath = ReflectionUtils.GetFullPropertyName(selectorExpression).Replace("Model.", string.Empty);
+            var fullpath = Regex.Replace(ReflectionUtils.GetFullPropertyName(selectorExpression), @"^Model\.", string.Empty);
             var unusedbindables = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            dynamic jsonb = unusedbindables[fullpath];
+            dynamic jsonb = unusedOrViewData(htmlHelper, unusedbindables, fullpath, localname);
             return (BindableList<T>)jsonb;
         }
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Mvc;
 using Forms.FormBinders;
@@ -326,7 +328,7 @@ namespace Forms.Mvc.Helpers
 
 		/// <summary>
 		/// Resolves the bindable for a scalar member. The registered bindables are checked first,
-		/// then the unused entries keyed by full path.
+		/// then the unused entries keyed by full path, then ViewData.
 		/// </summary>
 		public static BindableObject<T> GetBindableFor<T>(this HtmlHelper htmlHelper, Expression<Func<T>> selectorExpression)
 		{
@@ -343,17 +345,16 @@ namespace Forms.Mvc.Helpers
 			// nested path.
 			if (_bindabBin.ContainsKey(key))
 				return _bindabBin[key] as BindableObject<T>;
-			// The fallback key is the full property path with every "Model." occurrence removed,
-			// e.g. Model.Address.City gives Address.City.
-			key = selectorExpression.GetFullPropertyName().Replace("Model.", string.Empty);
+			// The fallback key is the full property path without its leading "Model.", e.g.
+			// Model.Address.City gives Address.City.
+			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			// This second per-request dictionary holds entries under a different Items key. It
 			// must also be populated before the view runs.
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
 			// A static cast from DynamicJsonObject to BindableObject<T> would not compile. Going
 			// through dynamic defers the conversion to the runtime binder, which throws
-			// RuntimeBinderException if no conversion applies. A missing key throws
-			// KeyNotFoundException.
-			return (BindableObject<T>)(dynamic)_unusedBindabBin[key];
+			// RuntimeBinderException if no conversion applies.
+			return (BindableObject<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
 		}
 
 
@@ -374,11 +375,11 @@ namespace Forms.Mvc.Helpers
 
 			if (_bindabBin.ContainsKey(key))
 				return _bindabBin[key] as BindableList<T>;
-			key = selectorExpression.GetFullPropertyName().Replace("Model.", string.Empty);
+			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
 			// The dynamic cast is needed for the same reason as in the scalar overload. The target
 			// here is BindableList<T>.
-			return (BindableList<T>)(dynamic)_unusedBindabBin[key];
+			return (BindableList<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
 		}
 
 		/// <summary>
@@ -398,15 +399,15 @@ namespace Forms.Mvc.Helpers
 
 			if (_bindabBin.ContainsKey(key))
 				return _bindabBin[key] as BindableList<T>;
-			key = selectorExpression.GetFullPropertyName().Replace("Model.", string.Empty);
+			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-			return (BindableList<T>)(dynamic)_unusedBindabBin[key];
+			return (BindableList<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
 		}
 
 
 		/// <summary>
 		/// ICollection&lt;T&gt; selector. The lookup order is the same: member name first, then the
-		/// full path.
+		/// full path, then ViewData.
 		/// </summary>
 		public static BindableList<T> GetBindableFor<T>(this HtmlHelper htmlHelper, Expression<Func<ICollection<T>>> selectorExpression)
 		{
@@ -421,9 +422,9 @@ namespace Forms.Mvc.Helpers
 
 			if (_bindabBin.ContainsKey(key))
 				return _bindabBin[key] as BindableList<T>;
-			key = selectorExpression.GetFullPropertyName().Replace("Model.", string.Empty);
+			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-			return (BindableList<T>)(dynamic)_unusedBindabBin[key];
+			return (BindableList<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
 		}
 
 		/// <summary>
@@ -444,9 +445,9 @@ namespace Forms.Mvc.Helpers
 
 			if (_bindabBin.ContainsKey(key))
 				return _bindabBin[key] as BindableList<T>;
-			key = selectorExpression.GetFullPropertyName().Replace("Model.", string.Empty);
+			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-			return (BindableList<T>)(dynamic)_unusedBindabBin[key];
+			return (BindableList<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
 		}
 
 		/// <summary>
@@ -465,9 +466,9 @@ namespace Forms.Mvc.Helpers
 
 			if (_bindabBin.ContainsKey(key))
 				return _bindabBin[key] as BindableList<T>;
-			key = selectorExpression.GetFullPropertyName().Replace("Model.", string.Empty);
+			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-			return (BindableList<T>)(dynamic)_unusedBindabBin[key];
+			return (BindableList<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
 		}
 
 		/// <summary>
@@ -486,9 +487,24 @@ namespace Forms.Mvc.Helpers
 
 			if (_bindabBin.ContainsKey(key))
 				return _bindabBin[key] as BindableList<T>;
-			key = selectorExpression.GetFullPropertyName().Replace("Model.", string.Empty);
+			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-			return (BindableList<T>)(dynamic)_unusedBindabBin[key];
+			return (BindableList<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
+		}
+
+		/// <summary>
+		/// The last sources of the parameterless lookups, as in the model-property lookups: the
+		/// unused entry under the path when the store holds it, else the ViewData entry named
+		/// like the member, ignoring case. An unknown name throws with the name.
+		/// </summary>
+		private static dynamic unusedOrViewData(HtmlHelper htmlHelper, IDictionary<string, DynamicJsonObject> unusedBindabBin, string path, string name)
+		{
+			if (unusedBindabBin != null && unusedBindabBin.ContainsKey(path))
+				return unusedBindabBin[path];
+			var viewDataKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == name.ToLower());
+			if (viewDataKey == null)
+				throw new NullReferenceException(name);
+			return htmlHelper.ViewData[viewDataKey];
 		}
 	}
 }

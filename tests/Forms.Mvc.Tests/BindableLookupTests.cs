@@ -61,6 +61,10 @@ namespace Forms.Mvc.Tests
             Assert.Equal("order.Lines", html.GetBindableFor(() => order.Lines).ParsedPath);
             Assert.Equal(customer.OnChangeEvent, html.GetExpectedChangeEventFor(() => order.Customer));
             Assert.Equal(model.OnChangeEvent, html.GetExpectedChangeEventForModel());
+            IReadOnlyList<string> tags = null;
+            html.ViewDataContainer.ViewData["Tags"] = new BindableList<string>(new[] { "red" }, "Tags", null, "Tags", true);
+            Assert.Same(html.ViewDataContainer.ViewData["Tags"], html.GetBindableFor(() => tags));
+            Assert.Equal("tags", Assert.Throws<NullReferenceException>(() => view(order, model).GetBindableFor(() => tags)).Message);
             Assert.NotEqual(model.OnChangeEvent, customer.OnChangeEvent);
 
             var orders = new List<Order> { order };
