@@ -241,10 +241,10 @@ namespace Forms.Mvc.ModelBinders
                         "dd/MM/yyyy",
                         "M/d/yyyy",
                         "dd.MM.yyyy",
-                        "yyyy-MM-dd hh:mm:ss",
+                        "yyyy-MM-dd HH:mm:ss",
                         "ddd dd MMM yyyy h:mm tt zzz",
                         "MMM ddd d HH:mm yyyy",
-                        "M d h:mm yy",
+                        "M d H:mm yy",
 
                         "d",
                         "D",

@@ -105,6 +105,8 @@ namespace Forms.Mvc.Tests
             Assert.Equal(DateTimeKind.Utc, order.Date.Kind);
             var blank = Mvc.Controller(Posted("model", "{\"Number\":3,\"Date\":\"\"}", ""));
             Assert.Equal(default(DateTime), ((Order)Bind(blank, new FormJsonAttribute { IsModel = true }, "model", typeof(Order))).Date);
+            var afternoon = Mvc.Controller(Posted("model", "{\"Date\":\"2020-12-25 13:30:00\"}", ""));
+            Assert.Equal(new DateTime(2020, 12, 25, 13, 30, 0, DateTimeKind.Utc), ((Order)Bind(afternoon, new FormJsonAttribute { IsModel = true }, "model", typeof(Order))).Date);
             Assert.Equal(0, (int)Bind(Mvc.Controller(Posted("count", "null", "Count")), new FormJsonAttribute(), "count", typeof(int)));
         }
 
