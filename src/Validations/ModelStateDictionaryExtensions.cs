@@ -104,10 +104,9 @@ namespace Forms.Mvc.Validations
                 {
                     throw new ArgumentNullException("expression");
                 }
-                // With an object return type, a value-type member is wrapped in a conversion.
-                // ExpressionHelper.GetExpressionText is relied on to still produce the member
-                // path.
-                return modelState.IsValidField(ExpressionHelper.GetExpressionText(expression));
+                // With an object return type, a value-type member is wrapped in a conversion,
+                // which GetMemberExpressionText looks through to the member path.
+                return modelState.IsValidField(GetMemberExpressionText(expression));
             }
 
         /// <summary>
@@ -193,7 +192,7 @@ namespace Forms.Mvc.Validations
         public static void AddModelError<TModel>(this ModelStateDictionary modelState,
         Expression<Func<TModel, object>> expression, string errorMessage)
         {
-            modelState.AddModelError(ExpressionHelper.GetExpressionText(expression), errorMessage);
+            modelState.AddModelError(GetMemberExpressionText(expression), errorMessage);
         }
 
         /// <summary>
@@ -278,7 +277,7 @@ namespace Forms.Mvc.Validations
         public static void AddModelError<TModel>(this ModelStateDictionary modelState,
         Expression<Func<TModel, object>> expression, Exception exception)
         {
-            modelState.AddModelError(ExpressionHelper.GetExpressionText(expression), exception);
+            modelState.AddModelError(GetMemberExpressionText(expression), exception);
         }
 
         /// <summary>
@@ -414,12 +413,12 @@ namespace Forms.Mvc.Validations
             Expression<Func<TModel, object>> expression)
             {
                 // Only the exact key is removed. RemoveWithPrefix clears nested entries.
-                return modelState.Remove(ExpressionHelper.GetExpressionText(expression));
+                return modelState.Remove(GetMemberExpressionText(expression));
             }
 
 
         /// <summary>
-        /// removes all the keys that starts with the given string from the model state
+        /// removes the keys of the given field and of the fields under it from the model state
         /// <example>
         /// The Model:
         /// <code>
@@ -484,16 +483,15 @@ namespace Forms.Mvc.Validations
             {
                 if (key == null) continue;
 
-                // The match is a plain StartsWith on the key, so a prefix like "Info" also removes
-                // "InfoExtra" and not only "Info" and "Info.*". The comparison is
-                // culture-sensitive.
-                if (key.StartsWith(valueToCheck))
+                // "Info" removes "Info", "Info.*" and "Info[*]", not a sibling such as
+                // "InfoExtra". The comparison is culture-sensitive.
+                if (key.StartsWith(valueToCheck) && (valueToCheck.Length == 0 || key.Length == valueToCheck.Length || key[valueToCheck.Length] == '.' || key[valueToCheck.Length] == '['))
                     flag = modelState.Remove(key) || flag;
             }
             return flag;
         }
             /// <summary>
-            /// removes all the keys that starts with the given string from the model state
+            /// removes the keys of the given field and of the fields under it from the model state
             /// <example>
             /// The Model:
             /// <code>
@@ -550,15 +548,15 @@ namespace Forms.Mvc.Validations
         Expression<Func<TModel, object>> expression)
             {
                 var flag = false;
-                var valueToCheck = ExpressionHelper.GetExpressionText(expression);
+                var valueToCheck = GetMemberExpressionText(expression);
                 // Keys are snapshotted because the loop removes from the dictionary.
                 foreach (var key in modelState.Keys.ToList())
                 {
                     if (key == null) continue;
 
-                    // The match is a plain StartsWith, so sibling keys that share the text prefix
-                    // are removed as well.
-                    if (key.StartsWith(valueToCheck))
+                    // Only the field and the keys under it match, not sibling keys that share
+                    // the text prefix.
+                    if (key.StartsWith(valueToCheck) && (valueToCheck.Length == 0 || key.Length == valueToCheck.Length || key[valueToCheck.Length] == '.' || key[valueToCheck.Length] == '['))
                         flag = modelState.Remove(key) || flag;
                 }
                 return flag;
@@ -722,7 +720,7 @@ namespace Forms.Mvc.Validations
                 var flag = false;
                 // For object selectors the "-1" inside the key text is replaced with "*". This
                 // must line up with the "[*]" the regex below produces.
-                var valueToCheck = ExpressionHelper.GetExpressionText(expression).Replace((-1).ToString(), "*");
+                var valueToCheck = GetMemberExpressionText(expression).Replace((-1).ToString(), "*");
                 foreach (var key in modelState.Keys.ToList())
                 {
                     if (key == null) continue;
@@ -736,6 +734,18 @@ namespace Forms.Mvc.Validations
                 }
                 return flag;
             }
+
+        /// <summary>
+        /// The field name of an object-typed selector. A value-type member is wrapped in a
+        /// conversion to object, which ExpressionHelper.GetExpressionText does not look through.
+        /// </summary>
+        private static string GetMemberExpressionText<TModel>(Expression<Func<TModel, object>> expression)
+        {
+            var conversion = expression.Body as UnaryExpression;
+            if (conversion != null && conversion.NodeType == ExpressionType.Convert)
+                return ExpressionHelper.GetExpressionText(Expression.Lambda(conversion.Operand, expression.Parameters));
+            return ExpressionHelper.GetExpressionText(expression);
+        }
     }
 
 }

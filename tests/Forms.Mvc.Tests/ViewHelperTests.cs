@@ -91,12 +91,15 @@ namespace Forms.Mvc.Tests
             state.AddModelError("Lines[0].Product", "x");
             state.AddModelError("Lines[1].Quantity", "y");
             state.AddError("generic");
+            state.AddModelError<Order>(m => m.Date, "past");
 
             Assert.False(state.IsValidField<Order, int>(m => m.Number));
             Assert.False(state.IsValidField<Order>(m => m.Customer.Name));
             Assert.True(state.RemoveWithPrefixIndexer<Order>(r => m => m.Lines[r]));
             Assert.True(state.Remove<Order, int>(m => m.Number));
+            Assert.True(state.IsValidField<Order>(m => m.Number));
             Assert.True(state.RemoveWithPrefix<Order>(m => m.Customer));
+            Assert.True(state.RemoveWithPrefix<Order>(m => m.Date));
             Assert.Equal("generic", state[string.Empty].Errors.Single().ErrorMessage);
             Assert.Single(state);
         }
