@@ -51,10 +51,15 @@ namespace Forms.Mvc.Helpers
                     routeValueDictionary.Add(bindable.Name, bindable);
                 }
             }
-            // If Html.Action throws, Pop is never reached and the pushed scope remains on the
-            // context.
-            result = renderer.Html.Action(actionName, routeValueDictionary);
-            bindingContext.Pop();
+            // The pushed scope is popped even when Html.Action throws.
+            try
+            {
+                result = renderer.Html.Action(actionName, routeValueDictionary);
+            }
+            finally
+            {
+                bindingContext.Pop();
+            }
             return result;
         }
 
@@ -66,38 +71,43 @@ namespace Forms.Mvc.Helpers
             IHtmlString result = null;
             var bindingContext = (renderer.Html.ViewContext.HttpContext.Items["_bindablePathDictionary"] as BindingContext);
             bindingContext.Push();
-
-            var controllerContext = renderer.Html.ViewContext.Controller.ControllerContext;
-            ViewDataDictionary viewDataDictionary = null;
-            var model = renderer.Bindables.Single(q => q.IsModel);
-            viewDataDictionary = new ViewDataDictionary<IBindable>(model);
-            bindingContext.Add("model", model);
-
-            var tempData = renderer.Html.ViewContext.TempData;
-
-            using (var writer = new System.IO.StringWriter())
+            try
             {
-                var viewResult = ViewEngines.Engines.FindPartialView(controllerContext, controlBasePath);
-                var viewContext = new ViewContext(controllerContext, viewResult.View, viewDataDictionary, tempData, writer);
-                if (tempViewBag != null)
+                var controllerContext = renderer.Html.ViewContext.Controller.ControllerContext;
+                ViewDataDictionary viewDataDictionary = null;
+                var model = renderer.Bindables.Single(q => q.IsModel);
+                viewDataDictionary = new ViewDataDictionary<IBindable>(model);
+                bindingContext.Add("model", model);
+
+                var tempData = renderer.Html.ViewContext.TempData;
+
+                using (var writer = new System.IO.StringWriter())
                 {
-                    var expando = ReflectionUtils.ToDictionary(tempViewBag);
-                    foreach (var kvp in expando)
+                    var viewResult = ViewEngines.Engines.FindPartialView(controllerContext, controlBasePath);
+                    var viewContext = new ViewContext(controllerContext, viewResult.View, viewDataDictionary, tempData, writer);
+                    if (tempViewBag != null)
                     {
-                        // Extra ViewBag entries are added before the bindables. If a name is used
-                        // twice, ViewData.Add throws.
-                        viewContext.ViewData.Add(kvp.Key, kvp.Value);
+                        var expando = ReflectionUtils.ToDictionary(tempViewBag);
+                        foreach (var kvp in expando)
+                        {
+                            // Extra ViewBag entries are added before the bindables. If a name is used
+                            // twice, ViewData.Add throws.
+                            viewContext.ViewData.Add(kvp.Key, kvp.Value);
+                        }
                     }
+                    foreach (var bindable in renderer.Bindables.Where(q => !q.IsModel))
+                    {
+                        viewContext.ViewData.Add(bindable.Name, bindable);
+                        bindingContext.Add(bindable.Name, bindable);
+                    }
+                    viewResult.View.Render(viewContext, writer);
+                    result = MvcHtmlString.Create(writer.GetStringBuilder().ToString());
                 }
-                foreach (var bindable in renderer.Bindables.Where(q => !q.IsModel))
-                {
-                    viewContext.ViewData.Add(bindable.Name, bindable);
-                    bindingContext.Add(bindable.Name, bindable);
-                }
-                viewResult.View.Render(viewContext, writer);
-                result = MvcHtmlString.Create(writer.GetStringBuilder().ToString());
             }
-            bindingContext.Pop();
+            finally
+            {
+                bindingContext.Pop();
+            }
             return result;
         }
     }

@@ -36,7 +36,7 @@ namespace Forms.Mvc.Helpers
 
         public static void RegisterFormForValidation(this HtmlHelper helper)
         {
-            if (helper.ViewContext == null)
+            if (helper.ViewContext.FormContext == null)
             {
                 var contect = new FormContext();
                 helper.ViewContext.FormContext = contect;
@@ -400,13 +400,13 @@ namespace Forms.Mvc.Helpers
             string searchText = html.ViewData.TemplateInfo.GetFullHtmlFieldName(ExpressionHelper.GetExpressionText(expression));
             string replacementText = searchText.Replace(magicHash.ToString(), indexer);
 
-            // ValidationMessageFor returns null when the view has no FormContext, for example
-            // outside a form block. ReplaceAttribute would then throw.
+            // ValidationMessageFor returns null when the field has no model state entry and client
+            // validation is off. Nothing is written then, as MVC's own helper writes nothing.
             MvcHtmlString validation = System.Web.Mvc.Html.ValidationExtensions.ValidationMessageFor(html, expression);
             
             // Both values are encoded so they match the encoded text in the markup and so the
             // replacement stays encoded.
-            return ReplaceAttribute(validation, "data-valmsg-for", html.AttributeEncode(searchText), html.AttributeEncode(replacementText));
+            return validation == null ? null : ReplaceAttribute(validation, "data-valmsg-for", html.AttributeEncode(searchText), html.AttributeEncode(replacementText));
         }
         #endregion
 
