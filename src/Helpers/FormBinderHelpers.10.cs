@@ -4,69 +4,13 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Web.Mvc;
 using Forms.FormBinders;
+using Forms.Reflection;
 
 namespace Forms.Mvc.Helpers
 {
     public static partial class FormBinderHelpers
     {
 
-        /// <summary>
-        /// Returns the bound list for a HashSet property of the list's items. Unlike the overloads
-        /// below, this one extends a helper whose model is IReadOnlyCollection&lt;T&gt;, not
-        /// IReadOnlyList&lt;T&gt;. The compiler picks the overload from the property's declared
-        /// type, so a HashSet&lt;P&gt; property lands here.
-        /// </summary>
-        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<IReadOnlyCollection<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
-        {
-            // The per-request path dictionary is read from HttpContext.Items, so every lookup in
-            // this request sees the same entries.
-            var dict = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
-
-            var localName = Forms.Reflection.ReflectionUtils.GetLocalPropertyName(expression);
-
-            // The short name is tried before the full path, so an entry under the short name wins
-            // even when a different entry exists under the full path. The stored value must
-            // already be a BindableList<P>, or the cast throws InvalidCastException.
-            if (dict.ContainsKey(localName)) return (BindableList<P>)dict[localName];
-
-            var name = Forms.Reflection.ReflectionUtils.GetFullPropertyName(expression);
-            if (dict.ContainsKey(name)) return (BindableList<P>)dict[name];
-
-            // The model's own bound wrapper supplies the path prefix for the leftover-data key
-            // below.
-            var bindableModel = GetBindableForModel(htmlHelper);
-
-            var bin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            // An empty ParsedPath means a top-level model, so the key is the bare name. For
-            // example, ParsedPath "Orders" and name "Lines" give "Orders.Lines".
-            string id = bindableModel.ParsedPath != string.Empty ? $"{bindableModel.ParsedPath}.{name}" : name;
-            // When the leftover bin is missing from Items, the lookup falls through to view data
-            // instead of failing.
-            if (bin != null && bin.ContainsKey(id))
-            {
-                // The value is held as dynamic so the conversion to the declared return type is
-                // chosen at run time. If no conversion exists, the runtime binder throws when the
-                // method returns.
-                dynamic model = bin[id];
-                return model;
-            }
-            else
-            {
-                // View data keys are matched without regard to case. If two keys differ only by
-                // case, the first one in the dictionary's enumeration order is used.
-                var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower());
-
-                // This throws with the short name as the message, so the failing property can be
-                // identified.
-                if (key == null)
-                    throw new NullReferenceException(localName);
-
-                dynamic model = htmlHelper.ViewData[key];
-
-
-                return (BindableList<P>)model;
-            }
-        }
         /// <summary>
         /// Returns the bound wrapper for a single, non-collection property of the list's items. The
         /// lookup order is the same as in the list overloads: short name, full path, leftover
@@ -292,6 +236,60 @@ namespace Forms.Mvc.Helpers
                 // type fails here rather than at the caller.
                 return (BindableList<P>)model;
             }
+        }
+
+        /// <summary>
+        /// Looks up the bound list behind a set-valued property of the list items, trying in turn
+        /// the request's bindable registry by local name, then by full path, then the leftover
+        /// posted data, then view data.
+        /// </summary>
+        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<IReadOnlyList<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
+        {
+            var _bindableDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            // get local name
+            var name = ReflectionUtils.GetLocalPropertyName(expression);
+            // Check local name before FullName
+            if (_bindableDictionary.ContainsKey(name))
+            {
+                return (BindableList<P>)_bindableDictionary[name];
+            }
+
+            // get full path since unique
+            var path = ReflectionUtils.GetFullPropertyName(expression);
+
+            // Check faster if the Full Name exists
+            if (_bindableDictionary.ContainsKey(path))
+            {
+                return (BindableList<P>)(_bindableDictionary[path]);
+            }
+
+            // get bindable parent
+            var bindableParent = GetBindableForModel<T>(htmlHelper);
+            var unusedBindableBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            // Leftover data is keyed by the parent's parsed path plus the property path, e.g.
+            // parent "Orders" and path "Lines" give "Orders.Lines"; an empty parent path leaves
+            // the path alone.
+            var pString = bindableParent.ParsedPath != string.Empty ? string.Concat(bindableParent.ParsedPath, ".", path) : path;
+
+            if (unusedBindableBin != null && unusedBindableBin.ContainsKey(pString))
+            {
+                dynamic unusedValue = unusedBindableBin[pString];
+                // Conversion from the leftover dynamic object to the list happens at runtime
+                // through the dynamic assignment.
+                BindableList<P> result = unusedValue;
+                return result;
+            }
+
+            // more complex check agains model keys
+            var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == name.ToLower());
+            // No match in any source throws, carrying the local name.
+            if (key == null)
+                throw new NullReferenceException(name);
+
+            dynamic viewModelValue = htmlHelper.ViewData[key];
+            var castModel = (BindableList<P>)viewModelValue;
+
+            return castModel;
         }
     }
 

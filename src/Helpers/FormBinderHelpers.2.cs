@@ -3,6 +3,7 @@ namespace Forms.Mvc.Helpers
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Linq.Expressions;
     using System.Text.RegularExpressions;
     using System.Web.Mvc;
     using Forms.FormBinders;
@@ -359,6 +360,111 @@ namespace Forms.Mvc.Helpers
             var bindablec = (BindableList<P>)(bindable);
             return bindablec;
         }
+
+        #region List
+        /// <summary>
+        /// Lookup order is registered local name, registered full name, leftover posted data under
+        /// the parent's path, then view data. The first hit wins, so a local-name registration
+        /// shadows a full-name one.
+        /// </summary>
+        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<T> htmlHelper, Expression<Func<T, List<P>>> expression) {
+            var paths = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+
+            string localName = ReflectionUtils.GetLocalPropertyName(expression);
+
+            // The local name is tried before the full name, so a short registered key is found
+            // without building the full path.
+            if (paths.ContainsKey(localName)) {
+                // The cast throws InvalidCastException if the entry registered under this name is
+                // not a BindableList<P>.
+                return (BindableList<P>)paths[localName];
+            } else {
+                string fullName = ReflectionUtils.GetFullPropertyName(expression);
+
+                if (paths.ContainsKey(fullName)) {
+                    return (BindableList<P>)paths[fullName];
+                } else {
+                    BindableObject<T> bindableParent = GetBindableForModel<T>(htmlHelper);
+
+                    var jsons = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"]
+                        as IDictionary<string, DynamicJsonObject>;
+
+                    // An empty parent path means the model is the root, so the full name is used
+                    // alone. Otherwise it is prefixed, e.g. parent "Order" and full name "Lines"
+                    // give "Order.Lines".
+                    string path = bindableParent.ParsedPath != string.Empty
+                        ? $"{bindableParent.ParsedPath}.{fullName}"
+                        : fullName;
+
+                    // The posted-data bin may be absent from Items, hence the null check before
+                    // the key lookup.
+                    if (jsons != null && jsons.ContainsKey(path)) {
+                        // The value is held as dynamic so its conversion to the declared return
+                        // type is resolved at run time. If no conversion exists, that fails at run
+                        // time, not at compile time.
+                        dynamic json = jsons[path];
+                        return json;
+                    } else {
+                        // Keys are matched ignoring case by lowering both sides. If several keys
+                        // differ only by case, the first one enumerated is taken.
+                        var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower());
+                        // A missing view-data entry ends the lookup with an exception carrying the
+                        // local name, never with a null result.
+                        if (key == null)
+                            throw new NullReferenceException(localName);
+                        dynamic value = htmlHelper.ViewData[key];
+                        BindableList<P> bindableList = (BindableList<P>)value;
+                        return bindableList;
+                    }
+                }
+            }
+        }
+        #endregion
+
+        #region HashSet
+        /// <summary>
+        /// A HashSet property is still exposed as a BindableList&lt;P&gt;. The lookup steps match
+        /// the List overload.
+        /// </summary>
+        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<T> htmlHelper, Expression<Func<T, HashSet<P>>> expression) {
+			var paths = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+
+			string localName = ReflectionUtils.GetLocalPropertyName(expression);
+
+			if (paths.ContainsKey(localName)) {
+				return (BindableList<P>)paths[localName];
+			} else {
+				string fullName = ReflectionUtils.GetFullPropertyName(expression);
+
+				if (paths.ContainsKey(fullName)) {
+					return (BindableList<P>)paths[fullName];
+				} else {
+					BindableObject<T> bindableParent = GetBindableForModel<T>(htmlHelper);
+
+					var jsons = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"]
+						as IDictionary<string, DynamicJsonObject>;
+
+					// The same path rule as the List overload applies: the full name alone at the
+					// root, otherwise prefixed with the parent's path and a dot.
+					string path = bindableParent.ParsedPath != string.Empty
+						? $"{bindableParent.ParsedPath}.{fullName}"
+						: fullName;
+
+					if (jsons != null && jsons.ContainsKey(path)) {
+						dynamic json = jsons[path];
+						return json;
+					} else {
+						var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower());
+						if (key == null)
+							throw new NullReferenceException(localName);
+						dynamic value = htmlHelper.ViewData[key];
+						BindableList<P> bindableList = (BindableList<P>)value;
+						return bindableList;
+					}
+				}
+			}
+		}
+		#endregion
 
         #endregion
     }

@@ -12,111 +12,6 @@ using Forms.Reflection;
 
 namespace Forms.Mvc.Helpers {
    public static partial class FormBinderHelpers {
-        #region List
-        /// <summary>
-        /// Lookup order is registered local name, registered full name, leftover posted data under
-        /// the parent's path, then view data. The first hit wins, so a local-name registration
-        /// shadows a full-name one.
-        /// </summary>
-        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<T> htmlHelper, Expression<Func<T, List<P>>> expression) {
-            var paths = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
-
-            string localName = ReflectionUtils.GetLocalPropertyName(expression);
-
-            // The local name is tried before the full name, so a short registered key is found
-            // without building the full path.
-            if (paths.ContainsKey(localName)) {
-                // The cast throws InvalidCastException if the entry registered under this name is
-                // not a BindableList<P>.
-                return (BindableList<P>)paths[localName];
-            } else {
-                string fullName = ReflectionUtils.GetFullPropertyName(expression);
-
-                if (paths.ContainsKey(fullName)) {
-                    return (BindableList<P>)paths[fullName];
-                } else {
-                    BindableObject<T> bindableParent = GetBindableForModel<T>(htmlHelper);
-
-                    var jsons = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"]
-                        as IDictionary<string, DynamicJsonObject>;
-
-                    // An empty parent path means the model is the root, so the full name is used
-                    // alone. Otherwise it is prefixed, e.g. parent "Order" and full name "Lines"
-                    // give "Order.Lines".
-                    string path = bindableParent.ParsedPath != string.Empty
-                        ? $"{bindableParent.ParsedPath}.{fullName}"
-                        : fullName;
-
-                    // The posted-data bin may be absent from Items, hence the null check before
-                    // the key lookup.
-                    if (jsons != null && jsons.ContainsKey(path)) {
-                        // The value is held as dynamic so its conversion to the declared return
-                        // type is resolved at run time. If no conversion exists, that fails at run
-                        // time, not at compile time.
-                        dynamic json = jsons[path];
-                        return json;
-                    } else {
-                        // Keys are matched ignoring case by lowering both sides. If several keys
-                        // differ only by case, the first one enumerated is taken.
-                        var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower());
-                        // A missing view-data entry ends the lookup with an exception carrying the
-                        // local name, never with a null result.
-                        if (key == null)
-                            throw new NullReferenceException(localName);
-                        dynamic value = htmlHelper.ViewData[key];
-                        BindableList<P> bindableList = (BindableList<P>)value;
-                        return bindableList;
-                    }
-                }
-            }
-        }
-        #endregion
-
-        #region HashSet
-        /// <summary>
-        /// A HashSet property is still exposed as a BindableList&lt;P&gt;. The lookup steps match
-        /// the List overload.
-        /// </summary>
-        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<T> htmlHelper, Expression<Func<T, HashSet<P>>> expression) {
-			var paths = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
-
-			string localName = ReflectionUtils.GetLocalPropertyName(expression);
-
-			if (paths.ContainsKey(localName)) {
-				return (BindableList<P>)paths[localName];
-			} else {
-				string fullName = ReflectionUtils.GetFullPropertyName(expression);
-
-				if (paths.ContainsKey(fullName)) {
-					return (BindableList<P>)paths[fullName];
-				} else {
-					BindableObject<T> bindableParent = GetBindableForModel<T>(htmlHelper);
-
-					var jsons = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"]
-						as IDictionary<string, DynamicJsonObject>;
-
-					// The same path rule as the List overload applies: the full name alone at the
-					// root, otherwise prefixed with the parent's path and a dot.
-					string path = bindableParent.ParsedPath != string.Empty
-						? $"{bindableParent.ParsedPath}.{fullName}"
-						: fullName;
-
-					if (jsons != null && jsons.ContainsKey(path)) {
-						dynamic json = jsons[path];
-						return json;
-					} else {
-						var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower());
-						if (key == null)
-							throw new NullReferenceException(localName);
-						dynamic value = htmlHelper.ViewData[key];
-						BindableList<P> bindableList = (BindableList<P>)value;
-						return bindableList;
-					}
-				}
-			}
-		}
-		#endregion
-
 		/// <summary>
 		/// This overload is for views whose model is a List&lt;T&gt;. It returns a single object
 		/// for a property of each element, so the parent here is a BindableList&lt;T&gt;.
@@ -341,5 +236,61 @@ namespace Forms.Mvc.Helpers {
 			}
         }
 		#endregion
+
+        #region List
+
+        /// <summary>
+        /// Resolves the bindable wrapper for a child set in a page whose model is List&lt;T&gt;.
+        /// Sources are tried in a fixed order: the request's registry of bound items, then leftover
+        /// posted data under the model's parsed path, then view data by local property name. The
+        /// first source that holds the name wins, so an entry in the registry hides the other two.
+        /// </summary>
+        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<List<T>> htmlHelper, System.Linq.Expressions.Expression<Func<T, HashSet<P>>> expression)
+        {
+            // The registry is read with "as", so a missing entry yields null, and the ContainsKey
+            // call on the next line then throws. Each call to this helper needs the registry to be
+            // set up earlier in the same request.
+            var bindedItems = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            // The local property name is tried before the full expression path. A registry entry
+            // under the short name therefore takes priority over one under the full path, and the
+            // full path is only used when the short name is absent.
+            var partial = bindedItems.ContainsKey(expression.GetLocalPropertyName()) ? expression.GetLocalPropertyName() : expression.GetFullPropertyName();
+            // The stored IBindable is cast directly. If the entry under this name is not a
+            // BindableList<P>, an InvalidCastException is thrown rather than falling through to
+            // the other sources.
+            if (bindedItems.ContainsKey(partial)) return (BindableList<P>)bindedItems[partial];
+            var fullpath = htmlHelper.GetBindableForModel();
+            var unUsedItems = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            // The dot is added only when the model path is non-empty, so a root model gives a bare
+            // key. For example, path "Orders" and partial "Lines" give "Orders.Lines", and an
+            // empty path gives "Lines".
+            var alldot = fullpath.ParsedPath != String.Empty ? fullpath.ParsedPath + "." : "";
+            var key = alldot + partial;
+            // The leftover bin is optional. When it is absent or lacks the key, lookup moves on to
+            // view data.
+            if (unUsedItems != null && unUsedItems.ContainsKey(key))
+            {
+                dynamic unused = unUsedItems[key];
+                // The conversion from DynamicJsonObject is bound at runtime through dynamic. A
+                // failed conversion surfaces as a runtime binder exception, not as a compile
+                // error.
+                BindableList<P> ext = unused;
+                return ext;
+            }
+            // View data keys are matched without regard to case, using the local name only and
+            // never the full path. When several keys differ only by case, the first one in
+            // enumeration order is used.
+            var targetElement = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == expression.GetLocalPropertyName().ToLower());
+            // Reaching this point means none of the three sources knew the property. The exception
+            // message carries the local property name.
+            if (targetElement == null) throw new NullReferenceException(expression.GetLocalPropertyName());
+            var p = htmlHelper.ViewData[targetElement];
+            // The dynamic cast lets a user-defined conversion on the stored value's runtime type
+            // take part, so the value need not already be a BindableList<P>.
+            BindableList<P> exp = (BindableList<P>)(dynamic)p;
+            return exp;
+        }
+
+        #endregion List
 	}
 }

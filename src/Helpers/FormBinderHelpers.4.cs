@@ -3,6 +3,7 @@ using Forms.Reflection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Web;
 using System.Web.Mvc;
 
@@ -10,62 +11,6 @@ namespace Forms.Mvc.Helpers
 {
     public static partial class FormBinderHelpers
     {
-        #region List
-
-        /// <summary>
-        /// Resolves the bindable wrapper for a child set in a page whose model is List&lt;T&gt;.
-        /// Sources are tried in a fixed order: the request's registry of bound items, then leftover
-        /// posted data under the model's parsed path, then view data by local property name. The
-        /// first source that holds the name wins, so an entry in the registry hides the other two.
-        /// </summary>
-        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<List<T>> htmlHelper, System.Linq.Expressions.Expression<Func<T, HashSet<P>>> expression)
-        {
-            // The registry is read with "as", so a missing entry yields null, and the ContainsKey
-            // call on the next line then throws. Each call to this helper needs the registry to be
-            // set up earlier in the same request.
-            var bindedItems = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
-            // The local property name is tried before the full expression path. A registry entry
-            // under the short name therefore takes priority over one under the full path, and the
-            // full path is only used when the short name is absent.
-            var partial = bindedItems.ContainsKey(expression.GetLocalPropertyName()) ? expression.GetLocalPropertyName() : expression.GetFullPropertyName();
-            // The stored IBindable is cast directly. If the entry under this name is not a
-            // BindableList<P>, an InvalidCastException is thrown rather than falling through to
-            // the other sources.
-            if (bindedItems.ContainsKey(partial)) return (BindableList<P>)bindedItems[partial];
-            var fullpath = htmlHelper.GetBindableForModel();
-            var unUsedItems = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            // The dot is added only when the model path is non-empty, so a root model gives a bare
-            // key. For example, path "Orders" and partial "Lines" give "Orders.Lines", and an
-            // empty path gives "Lines".
-            var alldot = fullpath.ParsedPath != String.Empty ? fullpath.ParsedPath + "." : "";
-            var key = alldot + partial;
-            // The leftover bin is optional. When it is absent or lacks the key, lookup moves on to
-            // view data.
-            if (unUsedItems != null && unUsedItems.ContainsKey(key))
-            {
-                dynamic unused = unUsedItems[key];
-                // The conversion from DynamicJsonObject is bound at runtime through dynamic. A
-                // failed conversion surfaces as a runtime binder exception, not as a compile
-                // error.
-                BindableList<P> ext = unused;
-                return ext;
-            }
-            // View data keys are matched without regard to case, using the local name only and
-            // never the full path. When several keys differ only by case, the first one in
-            // enumeration order is used.
-            var targetElement = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == expression.GetLocalPropertyName().ToLower());
-            // Reaching this point means none of the three sources knew the property. The exception
-            // message carries the local property name.
-            if (targetElement == null) throw new NullReferenceException(expression.GetLocalPropertyName());
-            var p = htmlHelper.ViewData[targetElement];
-            // The dynamic cast lets a user-defined conversion on the stored value's runtime type
-            // take part, so the value need not already be a BindableList<P>.
-            BindableList<P> exp = (BindableList<P>)(dynamic)p;
-            return exp;
-        }
-
-        #endregion List
-
         #region Collection
 
         /// <summary>
@@ -223,6 +168,71 @@ namespace Forms.Mvc.Helpers
             var p = htmlHelper.ViewData[targetElement];
             BindableList<P> exp = (BindableList<P>)(dynamic)p;
             return exp;
+        }
+
+        /// <summary>
+        /// Resolves the bindable list for a set-typed property. Sources are tried in a fixed order:
+        /// the request's path map under the local name, then the full name, then the unused bin
+        /// under the model-prefixed path, then view data. The first hit wins, so moving a step
+        /// changes which object a view gets when several sources hold the same property.
+        /// </summary>
+        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<ICollection<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
+        {
+            IDictionary<string, IBindable> pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            var propertyName = ReflectionUtils.GetLocalPropertyName(expression);
+            //Local check
+            if (pathDictionary.ContainsKey(propertyName))
+            {
+                // The map stores IBindable, and the cast assumes the entry registered under this
+                // name is a BindableList<P>. An entry of another type throws InvalidCastException.
+                return (BindableList<P>)pathDictionary[propertyName];
+            }
+            //Global check
+            var globalPropertyName = ReflectionUtils.GetFullPropertyName(expression);
+            if (pathDictionary.ContainsKey(globalPropertyName))
+            {
+                return (BindableList<P>)pathDictionary[globalPropertyName];
+            }
+
+            // The model's bindable is only needed to build the bin path. It is looked up only
+            // after both map checks miss.
+            var bindableModel = GetBindableForModel<T>(htmlHelper);
+
+            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+
+            // The unused bin is keyed by the full path from the root model. With ParsedPath
+            // "Orders" and global name "Items", the key is "Orders.Items". An empty ParsedPath
+            // means the model is the root, so the key is just "Items" with no leading dot.
+            string path = bindableModel.ParsedPath != string.Empty ? bindableModel.ParsedPath + "." + globalPropertyName : globalPropertyName;
+
+            // The bin may be absent from the request items. In that case this step is skipped and
+            // the view data is tried.
+            if (unusedBin != null && unusedBin.ContainsKey(path))
+            {
+                dynamic o = unusedBin[path];
+                // Assigning a dynamic to a typed local makes the conversion bind at run time. If
+                // the stored object cannot convert to BindableList<P>, a RuntimeBinderException is
+                // thrown here.
+                BindableList<P> list = o;
+                return list;
+            }
+
+
+            // View data is matched on the local name, ignoring case. If two keys differ only in
+            // case, the first one the key enumeration yields is used.
+            var data = (htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == propertyName.ToLower()));
+
+            // Reaching this point means no source knows the property. The exception message
+            // carries the property name so the failing expression can be identified.
+            if (data == null) throw new NullReferenceException(propertyName);
+
+            dynamic value = htmlHelper.ViewData[data];
+
+            // This cast is also bound at run time. A view data entry of another type throws here
+            // rather than returning null.
+            BindableList<P> bindableList = (BindableList<P>)value;
+            return bindableList;
+
         }
 
         #endregion Collection

@@ -13,71 +13,6 @@ namespace Forms.Mvc.Helpers
     {
 
         /// <summary>
-        /// Resolves the bindable list for a set-typed property. Sources are tried in a fixed order:
-        /// the request's path map under the local name, then the full name, then the unused bin
-        /// under the model-prefixed path, then view data. The first hit wins, so moving a step
-        /// changes which object a view gets when several sources hold the same property.
-        /// </summary>
-        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<ICollection<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
-        {
-            IDictionary<string, IBindable> pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
-            var propertyName = ReflectionUtils.GetLocalPropertyName(expression);
-            //Local check
-            if (pathDictionary.ContainsKey(propertyName))
-            {
-                // The map stores IBindable, and the cast assumes the entry registered under this
-                // name is a BindableList<P>. An entry of another type throws InvalidCastException.
-                return (BindableList<P>)pathDictionary[propertyName];
-            }
-            //Global check
-            var globalPropertyName = ReflectionUtils.GetFullPropertyName(expression);
-            if (pathDictionary.ContainsKey(globalPropertyName))
-            {
-                return (BindableList<P>)pathDictionary[globalPropertyName];
-            }
-
-            // The model's bindable is only needed to build the bin path. It is looked up only
-            // after both map checks miss.
-            var bindableModel = GetBindableForModel<T>(htmlHelper);
-
-            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-
-            // The unused bin is keyed by the full path from the root model. With ParsedPath
-            // "Orders" and global name "Items", the key is "Orders.Items". An empty ParsedPath
-            // means the model is the root, so the key is just "Items" with no leading dot.
-            string path = bindableModel.ParsedPath != string.Empty ? bindableModel.ParsedPath + "." + globalPropertyName : globalPropertyName;
-
-            // The bin may be absent from the request items. In that case this step is skipped and
-            // the view data is tried.
-            if (unusedBin != null && unusedBin.ContainsKey(path))
-            {
-                dynamic o = unusedBin[path];
-                // Assigning a dynamic to a typed local makes the conversion bind at run time. If
-                // the stored object cannot convert to BindableList<P>, a RuntimeBinderException is
-                // thrown here.
-                BindableList<P> list = o;
-                return list;
-            }
-
-
-            // View data is matched on the local name, ignoring case. If two keys differ only in
-            // case, the first one the key enumeration yields is used.
-            var data = (htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == propertyName.ToLower()));
-
-            // Reaching this point means no source knows the property. The exception message
-            // carries the property name so the failing expression can be identified.
-            if (data == null) throw new NullReferenceException(propertyName);
-
-            dynamic value = htmlHelper.ViewData[data];
-
-            // This cast is also bound at run time. A view data entry of another type throws here
-            // rather than returning null.
-            BindableList<P> bindableList = (BindableList<P>)value;
-            return bindableList;
-
-        }
-
-        /// <summary>
         /// Single-value overload. It follows the same lookup order as the list overloads but
         /// returns BindableObject&lt;P&gt;. The casts below throw if the stored entry is a list or
         /// holds another P.
@@ -347,6 +282,50 @@ namespace Forms.Mvc.Helpers
 
             BindableList<P> bindableList = (BindableList<P>)value;
             return bindableList;
+        }
+
+        /// <summary>
+        /// Resolves the binding list for a set-valued property of each item. It tries four sources
+        /// in a fixed order: the request registry under the local name, the registry under the full
+        /// name, the leftover parsed items under the parent path, and view data. The first match
+        /// wins.
+        /// </summary>
+        public static BindableList<P> GetBindableFor<T,P>(this HtmlHelper<IEnumerable<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
+        {
+            IDictionary<string, IBindable> bindable = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            var localname = ReflectionUtils.GetLocalPropertyName(expression);
+
+            // The local name is tried before the full name, so an entry under the short name
+            // shadows one under the full path.
+            if (bindable.ContainsKey(localname))
+                return (BindableList<P>)bindable[localname];
+
+            var name = ReflectionUtils.GetFullPropertyName(expression);
+
+            if (bindable.ContainsKey(name))
+                return (BindableList<P>)bindable[name];
+
+            BindableList<T> parent = GetBindableForModel<T>(htmlHelper);
+            IDictionary<string, DynamicJsonObject> binnedItems = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            // The leftover items are keyed by the parent's parsed path joined to the full name. A
+            // parent path of "Orders" and a name of "Lines" give "Orders.Lines". An empty parent
+            // path gives "Lines" with no leading dot.
+            string fullPath = parent.ParsedPath != string.Empty ? parent.ParsedPath + "." + name : name;
+
+            // This source is optional. When nothing was stored under this request key, the lookup
+            // moves on to view data instead of failing.
+            if (binnedItems != null && binnedItems.ContainsKey(fullPath))
+                return (dynamic)binnedItems[fullPath];
+
+            // View data keys are matched on the local name, ignoring case through ToLower. When
+            // several keys differ only by case, the first one in key order is used.
+            var viewDataKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localname.ToLower());
+            // The exception message carries the local name, so the failing property can be
+            // identified from the error.
+            if (viewDataKey == null) throw new NullReferenceException(localname);
+            // The value passes through dynamic first, so any runtime conversion it defines can
+            // apply before the cast.
+            return (BindableList<P>)(dynamic)htmlHelper.ViewData[viewDataKey];
         }
     }
 }

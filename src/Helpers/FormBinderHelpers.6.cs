@@ -12,51 +12,6 @@ namespace Forms.Mvc.Helpers
     public static partial class FormBinderHelpers
     {
         /// <summary>
-        /// Resolves the binding list for a set-valued property of each item. It tries four sources
-        /// in a fixed order: the request registry under the local name, the registry under the full
-        /// name, the leftover parsed items under the parent path, and view data. The first match
-        /// wins. This overload extends a helper over IEnumerable&lt;T&gt;, while the other
-        /// overloads extend IList&lt;T&gt;.
-        /// </summary>
-        public static BindableList<P> GetBindableFor<T,P>(this HtmlHelper<IEnumerable<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
-        {
-            IDictionary<string, IBindable> bindable = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
-            var localname = ReflectionUtils.GetLocalPropertyName(expression);
-
-            // The local name is tried before the full name, so an entry under the short name
-            // shadows one under the full path.
-            if (bindable.ContainsKey(localname))
-                return (BindableList<P>)bindable[localname];
-
-            var name = ReflectionUtils.GetFullPropertyName(expression);
-
-            if (bindable.ContainsKey(name))
-                return (BindableList<P>)bindable[name];
-
-            BindableList<T> parent = GetBindableForModel<T>(htmlHelper);
-            IDictionary<string, DynamicJsonObject> binnedItems = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            // The leftover items are keyed by the parent's parsed path joined to the full name. A
-            // parent path of "Orders" and a name of "Lines" give "Orders.Lines". An empty parent
-            // path gives "Lines" with no leading dot.
-            string fullPath = parent.ParsedPath != string.Empty ? parent.ParsedPath + "." + name : name;
-
-            // This source is optional. When nothing was stored under this request key, the lookup
-            // moves on to view data instead of failing.
-            if (binnedItems != null && binnedItems.ContainsKey(fullPath))
-                return (dynamic)binnedItems[fullPath];
-
-            // View data keys are matched on the local name, ignoring case through ToLower. When
-            // several keys differ only by case, the first one in key order is used.
-            var viewDataKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localname.ToLower());
-            // The exception message carries the local name, so the failing property can be
-            // identified from the error.
-            if (viewDataKey == null) throw new NullReferenceException(localname);
-            // The value passes through dynamic first, so any runtime conversion it defines can
-            // apply before the cast.
-            return (BindableList<P>)(dynamic)htmlHelper.ViewData[viewDataKey];
-        }
-
-        /// <summary>
         /// Resolves the binding object for a single-valued property of each item, using the same
         /// lookup order as the list overloads. It is picked when the expression's result type
         /// matches none of the collection overloads.
@@ -228,6 +183,66 @@ namespace Forms.Mvc.Helpers
             var viewDataKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localname.ToLower());
             if (viewDataKey == null) throw new NullReferenceException(localname);
             return (BindableList<P>)(dynamic)htmlHelper.ViewData[viewDataKey];
+        }
+
+       /// <summary>
+       /// Resolves the bindable for a HashSet property of an item in a list model. The request
+       /// registry is tried first, then unused posted data, then view data, and the first hit wins.
+       /// If none matches, it throws.
+       /// </summary>
+       public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<IList<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
+        {
+            // Precondition: HttpContext.Items must hold this registry as an IDictionary<string,
+            // IBindable> before the view renders. The "as" cast yields null for a missing or
+            // differently typed entry, and ContainsKey is then called on it.
+            var pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            var localName = ReflectionUtils.GetLocalPropertyName(expression);
+            // The local name is tried before the full name. A registry entry under the local name
+            // therefore shadows one under the full name.
+            if (pathDictionary.ContainsKey(localName))
+            {
+                // A direct cast. An entry under this key that is not a BindableList<P> throws
+                // InvalidCastException rather than falling through to the later sources.
+                return (BindableList<P>)pathDictionary[localName];
+            }
+            var fullName = ReflectionUtils.GetFullPropertyName(expression);
+            if (pathDictionary.ContainsKey(fullName))
+            {
+                return (BindableList<P>)pathDictionary[fullName];
+            }
+
+            var bindableModel = htmlHelper.GetBindableForModel();
+            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            // Keys in the unused bin are prefixed with the model's parsed path. For example, path
+            // "Orders" and full name "Lines" give "Orders.Lines". An empty path gives just
+            // "Lines", with no leading dot.
+            var dictionaryKey = bindableModel.ParsedPath != string.Empty ? bindableModel.ParsedPath + "." + fullName : fullName;
+            // The bin is optional. When it is absent or lacks the key, lookup moves on to view
+            // data.
+            if (unusedBin != null && unusedBin.ContainsKey(dictionaryKey))
+            {
+                // Holding the entry as dynamic defers the conversion below to run time.
+                dynamic dynamicJson = unusedBin[dictionaryKey];
+                // The conversion from the stored object to BindableList<P> is bound at run time.
+                // If no conversion exists for that runtime type, the failure surfaces only when
+                // this line runs.
+                BindableList<P> item = dynamicJson;
+                return item;
+            }
+            else
+            {
+                // View data keys are compared case-insensitively via ToLower, and only the local
+                // name is used. If several keys differ only in case, the first one enumerated is
+                // taken. With no match, a NullReferenceException is thrown, carrying the local
+                // name as its message.
+                var propertyName = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
+                    ?? throw new NullReferenceException(localName);
+                // Read as dynamic so the cast below can apply a conversion defined on the value's
+                // runtime type, not only a reference cast.
+                dynamic viewData = htmlHelper.ViewData[propertyName];
+                var base64 = (BindableList<P>)viewData;
+                return base64;
+            }
         }
     }
 }

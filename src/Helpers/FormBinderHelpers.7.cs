@@ -14,65 +14,6 @@ namespace Forms.Mvc.Helpers
     {
         #region BindForForm
 
-       /// <summary>
-       /// Resolves the bindable for a HashSet property of an item in a list model. The request
-       /// registry is tried first, then unused posted data, then view data, and the first hit wins.
-       /// If none matches, it throws.
-       /// </summary>
-       public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<IList<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
-        {
-            // Precondition: HttpContext.Items must hold this registry as an IDictionary<string,
-            // IBindable> before the view renders. The "as" cast yields null for a missing or
-            // differently typed entry, and ContainsKey is then called on it.
-            var pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
-            var localName = ReflectionUtils.GetLocalPropertyName(expression);
-            // The local name is tried before the full name. A registry entry under the local name
-            // therefore shadows one under the full name.
-            if (pathDictionary.ContainsKey(localName))
-            {
-                // A direct cast. An entry under this key that is not a BindableList<P> throws
-                // InvalidCastException rather than falling through to the later sources.
-                return (BindableList<P>)pathDictionary[localName];
-            }
-            var fullName = ReflectionUtils.GetFullPropertyName(expression);
-            if (pathDictionary.ContainsKey(fullName))
-            {
-                return (BindableList<P>)pathDictionary[fullName];
-            }
-
-            var bindableModel = htmlHelper.GetBindableForModel();
-            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            // Keys in the unused bin are prefixed with the model's parsed path. For example, path
-            // "Orders" and full name "Lines" give "Orders.Lines". An empty path gives just
-            // "Lines", with no leading dot.
-            var dictionaryKey = bindableModel.ParsedPath != string.Empty ? bindableModel.ParsedPath + "." + fullName : fullName;
-            // The bin is optional. When it is absent or lacks the key, lookup moves on to view
-            // data.
-            if (unusedBin != null && unusedBin.ContainsKey(dictionaryKey))
-            {
-                // Holding the entry as dynamic defers the conversion below to run time.
-                dynamic dynamicJson = unusedBin[dictionaryKey];
-                // The conversion from the stored object to BindableList<P> is bound at run time.
-                // If no conversion exists for that runtime type, the failure surfaces only when
-                // this line runs.
-                BindableList<P> item = dynamicJson;
-                return item;
-            }
-            else
-            {
-                // View data keys are compared case-insensitively via ToLower, and only the local
-                // name is used. If several keys differ only in case, the first one enumerated is
-                // taken. With no match, a NullReferenceException is thrown, carrying the local
-                // name as its message.
-                var propertyName = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
-                    ?? throw new NullReferenceException(localName);
-                // Read as dynamic so the cast below can apply a conversion defined on the value's
-                // runtime type, not only a reference cast.
-                dynamic viewData = htmlHelper.ViewData[propertyName];
-                var base64 = (BindableList<P>)viewData;
-                return base64;
-            }
-        }
         /// <summary>
         /// Set-model overload for a single non-collection property. It runs the same lookup order
         /// as the list overloads but returns a BindableObject&lt;P&gt;.
@@ -295,6 +236,66 @@ namespace Forms.Mvc.Helpers
                 return base64;
             }
         }    
+
+        /// <summary>
+        /// Resolves the bound list behind a collection property of a set-typed view model, trying
+        /// four sources in a fixed order: the request's bindable path dictionary by local name,
+        /// then by full path, then the unused JSON bin keyed by the model's parsed path, then view
+        /// data by name ignoring case. The sibling overloads repeat this order, so a change to one
+        /// should be carried into all of them.
+        /// </summary>
+        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<ISet<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
+        {
+            // The path dictionary is read without a null check, so it must already be in
+            // HttpContext.Items under this key before any view calls this helper; if it is
+            // missing, the ContainsKey call below throws.
+            var buffer = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            var p = ReflectionUtils.GetLocalPropertyName(expression);
+            // The short property name wins over the full path, so a short key registered for one
+            // object also answers for any other property with the same final name.
+            if (buffer.ContainsKey(p))
+            {
+                // The cast is unchecked, so a registered entry of a different bindable type throws
+                // InvalidCastException here rather than falling through to the next source.
+                return (BindableList<P>)buffer[p];
+            }
+            var path = ReflectionUtils.GetFullPropertyName(expression);
+            if (buffer.ContainsKey(path))
+            {
+                return (BindableList<P>)buffer[path];
+            }
+            // The model's parsed path is needed only to build the key for the unused JSON bin, so
+            // this lookup happens only once both path dictionary checks have missed.
+            var model = GetBindableForModel<T>(htmlHelper);
+            // Unlike the path dictionary, the unused bin may be absent, and a null bin just skips
+            // this step.
+            var cache = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            // An empty parsed path means the model sits at the root, so the key is the bare path;
+            // otherwise the two are joined with a dot, giving for example "Order" + "." + "Lines"
+            // = "Order.Lines".
+            var id = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
+            if (cache != null && cache.ContainsKey(id))
+            {
+                // The JSON object goes back through a dynamic return, so converting it to the
+                // declared return type is left to the runtime binder and any failure shows up only
+                // at run time.
+                dynamic jsonObject = cache[id];
+                dynamic r = jsonObject;
+                return r;
+            }
+            // The key match ignores case through ToLower, and when several view data keys differ
+            // only in case, the first one in enumeration order is used.
+            var viewModelKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == p.ToLower());
+            // A missing key ends the lookup with the property name as the message, since no source
+            // holds a value for it.
+            if (viewModelKey == null) throw new NullReferenceException(p);
+            var viewModelValue = htmlHelper.ViewData[viewModelKey];
+            dynamic v = viewModelValue;
+            // Going through dynamic allows a user-defined conversion on the stored value's runtime
+            // type, where a plain cast from object would allow only a reference or unboxing
+            // conversion.
+            return (BindableList<P>)v;
+        }
         #endregion
 
     }

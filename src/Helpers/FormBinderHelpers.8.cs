@@ -11,66 +11,6 @@ namespace Forms.Mvc.Helpers
     public static partial class FormBinderHelpers
     {
         /// <summary>
-        /// Resolves the bound list behind a collection property of a set-typed view model, trying
-        /// four sources in a fixed order: the request's bindable path dictionary by local name,
-        /// then by full path, then the unused JSON bin keyed by the model's parsed path, then view
-        /// data by name ignoring case. The sibling overloads repeat this order, so a change to one
-        /// should be carried into all of them.
-        /// </summary>
-        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<ISet<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
-        {
-            // The path dictionary is read without a null check, so it must already be in
-            // HttpContext.Items under this key before any view calls this helper; if it is
-            // missing, the ContainsKey call below throws.
-            var buffer = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
-            var p = ReflectionUtils.GetLocalPropertyName(expression);
-            // The short property name wins over the full path, so a short key registered for one
-            // object also answers for any other property with the same final name.
-            if (buffer.ContainsKey(p))
-            {
-                // The cast is unchecked, so a registered entry of a different bindable type throws
-                // InvalidCastException here rather than falling through to the next source.
-                return (BindableList<P>)buffer[p];
-            }
-            var path = ReflectionUtils.GetFullPropertyName(expression);
-            if (buffer.ContainsKey(path))
-            {
-                return (BindableList<P>)buffer[path];
-            }
-            // The model's parsed path is needed only to build the key for the unused JSON bin, so
-            // this lookup happens only once both path dictionary checks have missed.
-            var model = GetBindableForModel<T>(htmlHelper);
-            // Unlike the path dictionary, the unused bin may be absent, and a null bin just skips
-            // this step.
-            var cache = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            // An empty parsed path means the model sits at the root, so the key is the bare path;
-            // otherwise the two are joined with a dot, giving for example "Order" + "." + "Lines"
-            // = "Order.Lines".
-            var id = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
-            if (cache != null && cache.ContainsKey(id))
-            {
-                // The JSON object goes back through a dynamic return, so converting it to the
-                // declared return type is left to the runtime binder and any failure shows up only
-                // at run time.
-                dynamic jsonObject = cache[id];
-                dynamic r = jsonObject;
-                return r;
-            }
-            // The key match ignores case through ToLower, and when several view data keys differ
-            // only in case, the first one in enumeration order is used.
-            var viewModelKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == p.ToLower());
-            // A missing key ends the lookup with the property name as the message, since no source
-            // holds a value for it.
-            if (viewModelKey == null) throw new NullReferenceException(p);
-            var viewModelValue = htmlHelper.ViewData[viewModelKey];
-            dynamic v = viewModelValue;
-            // Going through dynamic allows a user-defined conversion on the stored value's runtime
-            // type, where a plain cast from object would allow only a reference or unboxing
-            // conversion.
-            return (BindableList<P>)v;
-        }
-
-        /// <summary>
         /// Single-object variant: resolves the bound object behind a non-collection property of a
         /// HashSet-typed view model, using the same four-source order as the list overloads.
         /// </summary>
@@ -269,6 +209,60 @@ namespace Forms.Mvc.Helpers
             var viewModelValue = htmlHelper.ViewData[viewModelKey];
             dynamic v = viewModelValue;
             return (BindableList<P>)v;
+        }
+
+        /// <summary>
+        /// Resolves the bindable list for a HashSet-typed property of each item when the view's
+        /// model is a HashSet. Sources are tried in a fixed order: bound paths by local name, then
+        /// by full name, then unused submitted data, then the view's own data. The first hit wins,
+        /// so an entry under the local name hides one under the full name.
+        /// </summary>
+        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<HashSet<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
+        {
+            // This method only checks this dictionary for null where it reads the unused bin, not
+            // here.
+            var pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<String, IBindable>;
+            var localname = ReflectionUtils.GetLocalPropertyName(expression);
+            // The local name is tried first, so nested views can register a short key that takes
+            // precedence over the full path.
+            if (pathDictionary.ContainsKey(localname))
+            {
+                return (BindableList<P>)pathDictionary[localname];
+            }
+            var fullName = ReflectionUtils.GetFullPropertyName(expression);
+            if (pathDictionary.ContainsKey(fullName))
+            {
+                return (BindableList<P>)pathDictionary[fullName];
+            }
+
+            // The unused bin is keyed by the model's parsed path joined with the full property
+            // name, so the model is needed to build that key.
+            var model = htmlHelper.GetBindableForModel();
+            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<String, DynamicJsonObject>;
+            // Joins the paths with a dot only when the model has a path. For example, ParsedPath
+            // "Orders[0]" and fullName "Lines" give "Orders[0].Lines". An empty ParsedPath gives
+            // just "Lines".
+            var propertyName = model.ParsedPath != "" ? model.ParsedPath + "." + fullName : fullName;
+
+            if (unusedBin != null && unusedBin.ContainsKey(propertyName))
+            {
+                // Returning a dynamic value makes the conversion to the return type happen at run
+                // time. If the stored object cannot convert, the call fails then rather than at
+                // compile time.
+                dynamic propValue = unusedBin[propertyName];
+                return propValue;
+            }
+
+            // View data keys are matched to the local name ignoring case. The first matching key
+            // in enumeration order is used.
+            var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localname.ToLower());
+            // If no source holds the property, this throws with the local name as the message, so
+            // the caller can see which property was not found.
+            if (key == null) throw new NullReferenceException(localname);
+            dynamic value = htmlHelper.ViewData[key];
+            // A null entry in view data casts to null. An entry of another type throws an invalid
+            // cast.
+            return (BindableList<P>)value;
         }
     }
 }

@@ -11,60 +11,6 @@ namespace Forms.Mvc.Helpers
     public static partial class FormBinderHelpers
     {
         /// <summary>
-        /// Resolves the bindable list for a HashSet-typed property of each item when the view's
-        /// model is a HashSet. Sources are tried in a fixed order: bound paths by local name, then
-        /// by full name, then unused submitted data, then the view's own data. The first hit wins,
-        /// so an entry under the local name hides one under the full name.
-        /// </summary>
-        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<HashSet<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
-        {
-            // This method only checks this dictionary for null where it reads the unused bin, not
-            // here.
-            var pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<String, IBindable>;
-            var localname = ReflectionUtils.GetLocalPropertyName(expression);
-            // The local name is tried first, so nested views can register a short key that takes
-            // precedence over the full path.
-            if (pathDictionary.ContainsKey(localname))
-            {
-                return (BindableList<P>)pathDictionary[localname];
-            }
-            var fullName = ReflectionUtils.GetFullPropertyName(expression);
-            if (pathDictionary.ContainsKey(fullName))
-            {
-                return (BindableList<P>)pathDictionary[fullName];
-            }
-
-            // The unused bin is keyed by the model's parsed path joined with the full property
-            // name, so the model is needed to build that key.
-            var model = htmlHelper.GetBindableForModel();
-            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<String, DynamicJsonObject>;
-            // Joins the paths with a dot only when the model has a path. For example, ParsedPath
-            // "Orders[0]" and fullName "Lines" give "Orders[0].Lines". An empty ParsedPath gives
-            // just "Lines".
-            var propertyName = model.ParsedPath != "" ? model.ParsedPath + "." + fullName : fullName;
-
-            if (unusedBin != null && unusedBin.ContainsKey(propertyName))
-            {
-                // Returning a dynamic value makes the conversion to the return type happen at run
-                // time. If the stored object cannot convert, the call fails then rather than at
-                // compile time.
-                dynamic propValue = unusedBin[propertyName];
-                return propValue;
-            }
-
-            // View data keys are matched to the local name ignoring case. The first matching key
-            // in enumeration order is used.
-            var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localname.ToLower());
-            // If no source holds the property, this throws with the local name as the message, so
-            // the caller can see which property was not found.
-            if (key == null) throw new NullReferenceException(localname);
-            dynamic value = htmlHelper.ViewData[key];
-            // A null entry in view data casts to null. An entry of another type throws an invalid
-            // cast.
-            return (BindableList<P>)value;
-        }
-
-        /// <summary>
         /// Same lookup order as the list overloads, but for a single value of each item in a
         /// read-only collection model. It yields a BindableObject rather than a BindableList.
         /// </summary>
@@ -265,6 +211,63 @@ namespace Forms.Mvc.Helpers
             if (key == null) throw new NullReferenceException(localname);
             dynamic value = htmlHelper.ViewData[key];
             return (BindableList<P>)value;
+        }
+
+        /// <summary>
+        /// Returns the bound list for a HashSet property of the collection's items. The compiler
+        /// picks the overload from the property's declared type, so a HashSet&lt;P&gt; property
+        /// lands here.
+        /// </summary>
+        public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<IReadOnlyCollection<T>> htmlHelper, Expression<Func<T, HashSet<P>>> expression)
+        {
+            // The per-request path dictionary is read from HttpContext.Items, so every lookup in
+            // this request sees the same entries.
+            var dict = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+
+            var localName = Forms.Reflection.ReflectionUtils.GetLocalPropertyName(expression);
+
+            // The short name is tried before the full path, so an entry under the short name wins
+            // even when a different entry exists under the full path. The stored value must
+            // already be a BindableList<P>, or the cast throws InvalidCastException.
+            if (dict.ContainsKey(localName)) return (BindableList<P>)dict[localName];
+
+            var name = Forms.Reflection.ReflectionUtils.GetFullPropertyName(expression);
+            if (dict.ContainsKey(name)) return (BindableList<P>)dict[name];
+
+            // The model's own bound wrapper supplies the path prefix for the leftover-data key
+            // below.
+            var bindableModel = GetBindableForModel(htmlHelper);
+
+            var bin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            // An empty ParsedPath means a top-level model, so the key is the bare name. For
+            // example, ParsedPath "Orders" and name "Lines" give "Orders.Lines".
+            string id = bindableModel.ParsedPath != string.Empty ? $"{bindableModel.ParsedPath}.{name}" : name;
+            // When the leftover bin is missing from Items, the lookup falls through to view data
+            // instead of failing.
+            if (bin != null && bin.ContainsKey(id))
+            {
+                // The value is held as dynamic so the conversion to the declared return type is
+                // chosen at run time. If no conversion exists, the runtime binder throws when the
+                // method returns.
+                dynamic model = bin[id];
+                return model;
+            }
+            else
+            {
+                // View data keys are matched without regard to case. If two keys differ only by
+                // case, the first one in the dictionary's enumeration order is used.
+                var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower());
+
+                // This throws with the short name as the message, so the failing property can be
+                // identified.
+                if (key == null)
+                    throw new NullReferenceException(localName);
+
+                dynamic model = htmlHelper.ViewData[key];
+
+
+                return (BindableList<P>)model;
+            }
         }
     }
 }
