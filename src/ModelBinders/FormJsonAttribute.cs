@@ -109,13 +109,12 @@ namespace Forms.Mvc.ModelBinders
                 // defaulting to false.
                 if (!controllerContext.IsChildAction)
                 {
-                    Type binder = bindingContext.ModelType;
-                    string wasFoundKey = controllerContext.RequestContext.HttpContext.Request.Form.AllKeys.Where(q => q.ToLower() == expectedKeyForPropertyPath).FirstOrDefault();
-                    string helperValueKey = controllerContext.RequestContext.HttpContext.Request.Form.AllKeys.Where(q => q.ToLower() == expectedKeyForValue).FirstOrDefault();
-                    string wasFoundVisibilityKey = controllerContext.RequestContext.HttpContext.Request.Form.AllKeys.Where(q => q.ToLower() == expectedKeyForVisibility).FirstOrDefault();
-                    _fullPath = JsonConvert.DeserializeObject<string>(controllerContext.RequestContext.HttpContext.Request.Form[wasFoundKey]);
-                    _rawValue = controllerContext.RequestContext.HttpContext.Request.Form[helperValueKey];
-                    isVisible = bool.Parse(controllerContext.RequestContext.HttpContext.Request.Form[wasFoundVisibilityKey]);
+                    string fullPathKey = controllerContext.RequestContext.HttpContext.Request.Form.AllKeys.Where(q => q.ToLower() == expectedKeyForPropertyPath).FirstOrDefault();
+                    string valueKey = controllerContext.RequestContext.HttpContext.Request.Form.AllKeys.Where(q => q.ToLower() == expectedKeyForValue).FirstOrDefault();
+                    string visibilityKey = controllerContext.RequestContext.HttpContext.Request.Form.AllKeys.Where(q => q.ToLower() == expectedKeyForVisibility).FirstOrDefault();
+                    _fullPath = JsonConvert.DeserializeObject<string>(controllerContext.RequestContext.HttpContext.Request.Form[fullPathKey]);
+                    _rawValue = controllerContext.RequestContext.HttpContext.Request.Form[valueKey];
+                    isVisible = bool.Parse(controllerContext.RequestContext.HttpContext.Request.Form[visibilityKey]);
                     // The value this parameter takes is no longer unused.
                     getUnusedBin().Remove(_fullPath);
                     object result = null;
@@ -137,20 +136,20 @@ namespace Forms.Mvc.ModelBinders
             /// </summary>
             private object getValueFromChildRouteValues()
             {
-                string wasFoundValueKey = controllerContext.RouteData.Values.Keys.Where(q => q.ToLower() == expectedKeyForValue).FirstOrDefault();
-                if (wasFoundValueKey == null)
+                string valueKey = controllerContext.RouteData.Values.Keys.Where(q => q.ToLower() == expectedKeyForValue).FirstOrDefault();
+                if (valueKey == null)
                     return null;
                 else if (IsSameAsGenericTypes(bindingContext.ModelType, typeof(BindableList<>), typeof(IEnumerable<>), typeof(ICollection<>), typeof(ISet<>), typeof(IList<>), typeof(IReadOnlyCollection<>), typeof(IReadOnlyList<>)))
                 {
-                    return controllerContext.RouteData.Values[wasFoundValueKey];
+                    return controllerContext.RouteData.Values[valueKey];
                 }
                 else if (IsSameAsGenericType(typeof(BindableObject<>), bindingContext.ModelType))
                 {
-                    return controllerContext.RouteData.Values[wasFoundValueKey];
+                    return controllerContext.RouteData.Values[valueKey];
                 }
                 else
                 {
-                    var value = controllerContext.RouteData.Values[wasFoundValueKey];
+                    var value = controllerContext.RouteData.Values[valueKey];
                     if (value is IBindable)
                         return (value as IBindable).Unwrapped;
                     else
@@ -162,58 +161,50 @@ namespace Forms.Mvc.ModelBinders
             /// The generic factory method is found by reflection once per type and cached. The
             /// MethodInfo is still called through Invoke each time.
             /// </summary>
-            private object convertToBindableObject(Type binder)
+            private object convertToBindableObject(Type modelType)
             {
-                object result;
                 // A BindableObject<T> parameter is built over its T, like the list twin below.
-                var concreteType = IsSameAsGenericType(typeof(BindableObject<>), binder) ? binder.GetGenericArguments()[0] : binder;
-                var constructor = _cachedDelegatesForBindableObjects.GetOrAdd(concreteType, (type) =>
+                var concreteType = IsSameAsGenericType(typeof(BindableObject<>), modelType) ? modelType.GetGenericArguments()[0] : modelType;
+                var method = _cachedMethodsForBindableObjects.GetOrAdd(concreteType, (type) =>
                 {
                     return typeof(JsonModelBinder).GetMethod("CreateBindableObject", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(type);
                 });
                 // If _parsedValues is already set, it is wrapped instead of parsing the raw JSON a
                 // second time. ConvertJsonToObject sets this field before its second wrapping
                 // pass.
-                var _values = _parsedValues != null ? _parsedValues : convertToObject(concreteType);
-                result = constructor.Invoke(null, new object[] { _values, _fullPath, _subPath, isVisible });
-                return result;
+                var values = _parsedValues != null ? _parsedValues : convertToObject(concreteType);
+                return method.Invoke(null, new object[] { values, _fullPath, _subPath, isVisible });
             }
 
             private object convertToObject(Type argumentType)
             {
-                var constructor = _cachedDelegatesForRawValues.GetOrAdd(argumentType, (type) =>
+                var method = _cachedMethodsForRawValues.GetOrAdd(argumentType, (type) =>
                 {
                     return typeof(JsonModelBinder).GetMethod("ConvertRawValues", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(type);
                 });
-                var result = constructor.Invoke(null, new object[] { _rawValue });
-
-                return result;
+                return method.Invoke(null, new object[] { _rawValue });
             }
 
-            private object convertToBindableList(Type binder)
+            private object convertToBindableList(Type modelType)
             {
-                object result;
                 // The element type is taken from the first generic argument. For example,
                 // BindableList<Person> and List<Person> both yield Person.
-                var concreteType = binder.GetGenericArguments()[0];
-                var constructor = _cachedDelegatesForBindableLists.GetOrAdd(concreteType, (type) =>
+                var concreteType = modelType.GetGenericArguments()[0];
+                var method = _cachedMethodsForBindableLists.GetOrAdd(concreteType, (type) =>
                 {
                     return typeof(JsonModelBinder).GetMethod("CreateBindableList", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(type);
                 });
-                var _values = _parsedValues != null ? _parsedValues : convertToList(concreteType);
-                result = constructor.Invoke(null, new object[] { _values, _fullPath, _subPath, isVisible });
-                return result;
+                var values = _parsedValues != null ? _parsedValues : convertToList(concreteType);
+                return method.Invoke(null, new object[] { values, _fullPath, _subPath, isVisible });
             }
 
             private object convertToList(Type argumentType)
             {
-                var constructor = _cachedDelegatesForRawLists.GetOrAdd(argumentType, (type) =>
+                var method = _cachedMethodsForRawLists.GetOrAdd(argumentType, (type) =>
                 {
                     return typeof(JsonModelBinder).GetMethod("ConvertRawValuesToList", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(type);
                 });
-                var result = constructor.Invoke(null, new object[] { _rawValue });
-
-                return result;
+                return method.Invoke(null, new object[] { _rawValue });
             }
 
             private static BindableList<T> CreateBindableList<T>(IEnumerable<T> values, string fullPath, string subPath, bool isVisible)
@@ -301,10 +292,10 @@ namespace Forms.Mvc.ModelBinders
                     .DeserializeObject<List<T>>(rawValue, settings);
             }
 
-            private static ConcurrentDictionary<Type, MethodInfo> _cachedDelegatesForBindableLists = new ConcurrentDictionary<Type, MethodInfo>();
-            private static ConcurrentDictionary<Type, MethodInfo> _cachedDelegatesForBindableObjects = new ConcurrentDictionary<Type, MethodInfo>();
-            private static ConcurrentDictionary<Type, MethodInfo> _cachedDelegatesForRawValues = new ConcurrentDictionary<Type, MethodInfo>();
-            private static ConcurrentDictionary<Type, MethodInfo> _cachedDelegatesForRawLists = new ConcurrentDictionary<Type, MethodInfo>();
+            private static ConcurrentDictionary<Type, MethodInfo> _cachedMethodsForBindableLists = new ConcurrentDictionary<Type, MethodInfo>();
+            private static ConcurrentDictionary<Type, MethodInfo> _cachedMethodsForBindableObjects = new ConcurrentDictionary<Type, MethodInfo>();
+            private static ConcurrentDictionary<Type, MethodInfo> _cachedMethodsForRawValues = new ConcurrentDictionary<Type, MethodInfo>();
+            private static ConcurrentDictionary<Type, MethodInfo> _cachedMethodsForRawLists = new ConcurrentDictionary<Type, MethodInfo>();
             /// <summary>
             /// For the "model" key, the sub-path is the last segment of the posted full path. For
             /// example, "order.lines.item" gives "item". If there is no dot, LastIndexOf returns
@@ -428,25 +419,25 @@ namespace Forms.Mvc.ModelBinders
             /// Values that are not already wrappers are wrapped a second time so that nested
             /// helpers can find their path and visibility.
             /// </summary>
-            public bool ConvertJsonToObject(Type binder, out object result)
+            public bool ConvertJsonToObject(Type modelType, out object result)
             {
                 try
                 {
-                    if (IsSameAsGenericTypes(binder, typeof(BindableList<>), typeof(IEnumerable<>), typeof(IList<>), typeof(ICollection<>), typeof(IEnumerable<>), typeof(ISet<>), typeof(IReadOnlyList<>), typeof(IReadOnlyCollection<>)))
+                    if (IsSameAsGenericTypes(modelType, typeof(BindableList<>), typeof(IEnumerable<>), typeof(IList<>), typeof(ICollection<>), typeof(IEnumerable<>), typeof(ISet<>), typeof(IReadOnlyList<>), typeof(IReadOnlyCollection<>)))
                     {
-                        result = convertToBindableList(binder);
+                        result = convertToBindableList(modelType);
                     }
                     else
                     {
-                        if (IsSameAsGenericType(typeof(BindableObject<>), binder))
+                        if (IsSameAsGenericType(typeof(BindableObject<>), modelType))
                         {
-                            result = convertToBindableObject(binder);
+                            result = convertToBindableObject(modelType);
                         }
                         else
                         {
                             var settings = getSettings();
 
-                            result = JsonConvert.DeserializeObject(_rawValue, binder, settings);
+                            result = JsonConvert.DeserializeObject(_rawValue, modelType, settings);
                         }
                     }
                     // Must be set before the wrapping below, so the wrapper reuses the parsed
@@ -466,13 +457,13 @@ namespace Forms.Mvc.ModelBinders
                         object bindableObject = null;
                         // Only List<> and HashSet<> are wrapped as lists. Every other plain type
                         // becomes a BindableObject.
-                        if (IsSameAsGenericTypes(binder, typeof(List<>), typeof(HashSet<>)))
+                        if (IsSameAsGenericTypes(modelType, typeof(List<>), typeof(HashSet<>)))
                         {
-                            bindableObject = convertToBindableList(binder);
+                            bindableObject = convertToBindableList(modelType);
                         }
                         else
                         {
-                            bindableObject = convertToBindableObject(binder);
+                            bindableObject = convertToBindableObject(modelType);
                         }
 
                         if (IsModel)
