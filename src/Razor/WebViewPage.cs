@@ -71,7 +71,6 @@ namespace Forms.Mvc.Razor
                 bool bindableResult = isBindable(actualType);
 
                 var wantedType = binder.ReturnType;
-                var fielName = binder.Name;
 
                 // Only a non-bindable stored value is replaced. The context value is looked up by
                 // the member name, and a missing key throws.
@@ -88,7 +87,7 @@ namespace Forms.Mvc.Razor
             }
             else
             {
-                return (DynamicJsonObject)tempResult;
+                return tempResult;
             }
 
             return tempResult;
@@ -133,20 +132,20 @@ namespace Forms.Mvc.Razor
         }
         private static ViewDataDictionary CreateBindableObject<T>(BindableObject<T> value, ViewDataDictionary oldDictionary)
         {
-            var newObjecttViewData = new ViewDataDictionary<BindableObject<T>>(value);
-            newObjecttViewData.ModelState.Merge(oldDictionary.ModelState);
+            var newObjectViewData = new ViewDataDictionary<BindableObject<T>>(value);
+            newObjectViewData.ModelState.Merge(oldDictionary.ModelState);
             foreach (KeyValuePair<string, object> keyValuePair in oldDictionary)
             {
-                newObjecttViewData.Add(keyValuePair.Key, keyValuePair.Value);
+                newObjectViewData.Add(keyValuePair.Key, keyValuePair.Value);
             }
-            return newObjecttViewData;
+            return newObjectViewData;
         }
     }
 
     public abstract class WebViewPage<TModel> : System.Web.Mvc.WebViewPage<TModel>
     {  
-        private static ConcurrentDictionary<Type, MethodInfo> _cachedDelegatesForBindableLists = new ConcurrentDictionary<Type, MethodInfo>();
-        private static ConcurrentDictionary<Type, MethodInfo> _cachedDelegatesForBindableObjects = new ConcurrentDictionary<Type, MethodInfo>();
+        private static ConcurrentDictionary<Type, MethodInfo> _cachedMethodsForBindableLists = new ConcurrentDictionary<Type, MethodInfo>();
+        private static ConcurrentDictionary<Type, MethodInfo> _cachedMethodsForBindableObjects = new ConcurrentDictionary<Type, MethodInfo>();
 
         private DynamicJsonViewDataDictionary _dynamicViewData;
 
@@ -206,8 +205,8 @@ namespace Forms.Mvc.Razor
                             // The cast goes through dynamic, so any conversion failure only shows
                             // up at run time as a binder exception.
                             TModel finalResult = (TModel)(dynamic)viewData.Model;
-                            ViewDataDictionary<TModel> newVewData = new ViewDataDictionary<TModel>(finalResult);
-                            viewData = populateNewViewData(viewData, newVewData);
+                            ViewDataDictionary<TModel> newViewData = new ViewDataDictionary<TModel>(finalResult);
+                            viewData = populateNewViewData(viewData, newViewData);
                         }
 
                         // otherwise do nothing
@@ -231,11 +230,11 @@ namespace Forms.Mvc.Razor
                                 {
                                     // The closed generic method is cached per argument type, so
                                     // reflection lookup happens once per type across all pages.
-                                    var cachedMethod = _cachedDelegatesForBindableObjects.GetOrAdd(genericArg, f => typeof(BindableConverter).GetMethod ("CreateBindableObject", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod (f));
+                                    var cachedMethod = _cachedMethodsForBindableObjects.GetOrAdd(genericArg, f => typeof(BindableConverter).GetMethod ("CreateBindableObject", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod (f));
                                     viewData = (ViewDataDictionary) cachedMethod.Invoke (null, new object[] { objValue, viewData }); 
                                     
                                 }else{
-                                    var cachedMethod = _cachedDelegatesForBindableLists.GetOrAdd(genericArg, f => typeof(BindableConverter).GetMethod ("CreateBindableList", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod (f));
+                                    var cachedMethod = _cachedMethodsForBindableLists.GetOrAdd(genericArg, f => typeof(BindableConverter).GetMethod ("CreateBindableList", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod (f));
                                     viewData = (ViewDataDictionary) cachedMethod.Invoke (null, new object[] { objValue, viewData }); 
                                     
                                 }
@@ -267,11 +266,11 @@ namespace Forms.Mvc.Razor
                         var genericArg = modelType.GetGenericArguments()[0];
                         if(modelType.GetGenericTypeDefinition() == typeof(BindableObject<>))
                         {
-                            var cachedMethod = _cachedDelegatesForBindableObjects.GetOrAdd(genericArg, f => typeof(BindableConverter).GetMethod ("CreateBindableObject", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod (f));
+                            var cachedMethod = _cachedMethodsForBindableObjects.GetOrAdd(genericArg, f => typeof(BindableConverter).GetMethod ("CreateBindableObject", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod (f));
                             viewData = (ViewDataDictionary) cachedMethod.Invoke (null, new object[] { objValue, viewData }); 
                             
                         }else{
-                            var cachedMethod = _cachedDelegatesForBindableLists.GetOrAdd(genericArg, f => typeof(BindableConverter).GetMethod ("CreateBindableList", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod (f));
+                            var cachedMethod = _cachedMethodsForBindableLists.GetOrAdd(genericArg, f => typeof(BindableConverter).GetMethod ("CreateBindableList", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod (f));
                             viewData = (ViewDataDictionary) cachedMethod.Invoke (null, new object[] { objValue, viewData }); 
                             
                         }
