@@ -16,34 +16,32 @@ namespace Forms.Mvc.Helpers
         /// </summary>
         public static BindableObject<P> GetBindableFor<T, P>(this HtmlHelper<HashSet<T>> htmlHelper, Expression<Func<T, P>> expression)
         {
-            var buffer = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            var pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var p = ReflectionUtils.GetLocalPropertyName(expression);
-            if (buffer.ContainsKey(p))
+            if (pathDictionary.ContainsKey(p))
             {
                 // A list that was registered under this name fails this cast, so list-typed
                 // properties need the collection overloads, which the compiler prefers for
                 // matching expression types.
-                return (BindableObject<P>)buffer[p];
+                return (BindableObject<P>)pathDictionary[p];
             }
             var path = ReflectionUtils.GetFullPropertyName(expression);
-            if (buffer.ContainsKey(path))
+            if (pathDictionary.ContainsKey(path))
             {
-                return (BindableObject<P>)buffer[path];
+                return (BindableObject<P>)pathDictionary[path];
             }
             var model = GetBindableForModel<T>(htmlHelper);
-            var cache = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var id = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
-            if (cache != null && cache.ContainsKey(id))
+            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            var binKey = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
+            if (unusedBin != null && unusedBin.ContainsKey(binKey))
             {
-                dynamic jsonObject = cache[id];
-                dynamic r = jsonObject;
-                return r;
+                dynamic jsonObject = unusedBin[binKey];
+                return jsonObject;
             }
             var viewModelKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == p.ToLower());
             if (viewModelKey == null) throw new NullReferenceException(p);
-            var viewModelValue = htmlHelper.ViewData[viewModelKey];
-            dynamic v = viewModelValue;
-            return (BindableObject<P>)v;
+            dynamic viewModelValue = htmlHelper.ViewData[viewModelKey];
+            return (BindableObject<P>)viewModelValue;
         }
 
         /// <summary>
@@ -53,31 +51,29 @@ namespace Forms.Mvc.Helpers
         /// </summary>
         public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<HashSet<T>> htmlHelper, Expression<Func<T, ICollection<P>>> expression)
         {
-            var buffer = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            var pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var p = ReflectionUtils.GetLocalPropertyName(expression);
-            if (buffer.ContainsKey(p))
+            if (pathDictionary.ContainsKey(p))
             {
-                return (BindableList<P>)buffer[p];
+                return (BindableList<P>)pathDictionary[p];
             }
             var path = ReflectionUtils.GetFullPropertyName(expression);
-            if (buffer.ContainsKey(path))
+            if (pathDictionary.ContainsKey(path))
             {
-                return (BindableList<P>)buffer[path];
+                return (BindableList<P>)pathDictionary[path];
             }
             var model = GetBindableForModel<T>(htmlHelper);
-            var cache = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var id = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
-            if (cache != null && cache.ContainsKey(id))
+            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            var binKey = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
+            if (unusedBin != null && unusedBin.ContainsKey(binKey))
             {
-                dynamic jsonObject = cache[id];
-                dynamic r = jsonObject;
-                return r;
+                dynamic jsonObject = unusedBin[binKey];
+                return jsonObject;
             }
             var viewModelKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == p.ToLower());
             if (viewModelKey == null) throw new NullReferenceException(p);
-            var viewModelValue = htmlHelper.ViewData[viewModelKey];
-            dynamic v = viewModelValue;
-            return (BindableList<P>)v;
+            dynamic viewModelValue = htmlHelper.ViewData[viewModelKey];
+            return (BindableList<P>)viewModelValue;
         }
 
         /// <summary>
@@ -86,31 +82,29 @@ namespace Forms.Mvc.Helpers
         /// </summary>
         public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<HashSet<T>> htmlHelper, Expression<Func<T, IEnumerable<P>>> expression)
         {
-            var buffer = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            var pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var p = ReflectionUtils.GetLocalPropertyName(expression);
-            if (buffer.ContainsKey(p))
+            if (pathDictionary.ContainsKey(p))
             {
-                return (BindableList<P>)buffer[p];
+                return (BindableList<P>)pathDictionary[p];
             }
             var path = ReflectionUtils.GetFullPropertyName(expression);
-            if (buffer.ContainsKey(path))
+            if (pathDictionary.ContainsKey(path))
             {
-                return (BindableList<P>)buffer[path];
+                return (BindableList<P>)pathDictionary[path];
             }
             var model = GetBindableForModel<T>(htmlHelper);
-            var cache = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var id = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
-            if (cache != null && cache.ContainsKey(id))
+            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            var binKey = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
+            if (unusedBin != null && unusedBin.ContainsKey(binKey))
             {
-                dynamic jsonObject = cache[id];
-                dynamic r = jsonObject;
-                return r;
+                dynamic jsonObject = unusedBin[binKey];
+                return jsonObject;
             }
             var viewModelKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == p.ToLower());
             if (viewModelKey == null) throw new NullReferenceException(p);
-            var viewModelValue = htmlHelper.ViewData[viewModelKey];
-            dynamic v = viewModelValue;
-            return (BindableList<P>)v;
+            dynamic viewModelValue = htmlHelper.ViewData[viewModelKey];
+            return (BindableList<P>)viewModelValue;
         }
 
         /// <summary>
@@ -119,31 +113,29 @@ namespace Forms.Mvc.Helpers
         /// </summary>
         public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<HashSet<T>> htmlHelper, Expression<Func<T, ISet<P>>> expression)
         {
-            var buffer = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            var pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var p = ReflectionUtils.GetLocalPropertyName(expression);
-            if (buffer.ContainsKey(p))
+            if (pathDictionary.ContainsKey(p))
             {
-                return (BindableList<P>)buffer[p];
+                return (BindableList<P>)pathDictionary[p];
             }
             var path = ReflectionUtils.GetFullPropertyName(expression);
-            if (buffer.ContainsKey(path))
+            if (pathDictionary.ContainsKey(path))
             {
-                return (BindableList<P>)buffer[path];
+                return (BindableList<P>)pathDictionary[path];
             }
             var model = GetBindableForModel<T>(htmlHelper);
-            var cache = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var id = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
-            if (cache != null && cache.ContainsKey(id))
+            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            var binKey = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
+            if (unusedBin != null && unusedBin.ContainsKey(binKey))
             {
-                dynamic jsonObject = cache[id];
-                dynamic r = jsonObject;
-                return r;
+                dynamic jsonObject = unusedBin[binKey];
+                return jsonObject;
             }
             var viewModelKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == p.ToLower());
             if (viewModelKey == null) throw new NullReferenceException(p);
-            var viewModelValue = htmlHelper.ViewData[viewModelKey];
-            dynamic v = viewModelValue;
-            return (BindableList<P>)v;
+            dynamic viewModelValue = htmlHelper.ViewData[viewModelKey];
+            return (BindableList<P>)viewModelValue;
         }
 
         /// <summary>
@@ -151,31 +143,29 @@ namespace Forms.Mvc.Helpers
         /// </summary>
         public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<HashSet<T>> htmlHelper, Expression<Func<T, IList<P>>> expression)
         {
-            var buffer = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            var pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var p = ReflectionUtils.GetLocalPropertyName(expression);
-            if (buffer.ContainsKey(p))
+            if (pathDictionary.ContainsKey(p))
             {
-                return (BindableList<P>)buffer[p];
+                return (BindableList<P>)pathDictionary[p];
             }
             var path = ReflectionUtils.GetFullPropertyName(expression);
-            if (buffer.ContainsKey(path))
+            if (pathDictionary.ContainsKey(path))
             {
-                return (BindableList<P>)buffer[path];
+                return (BindableList<P>)pathDictionary[path];
             }
             var model = GetBindableForModel<T>(htmlHelper);
-            var cache = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var id = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
-            if (cache != null && cache.ContainsKey(id))
+            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            var binKey = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
+            if (unusedBin != null && unusedBin.ContainsKey(binKey))
             {
-                dynamic jsonObject = cache[id];
-                dynamic r = jsonObject;
-                return r;
+                dynamic jsonObject = unusedBin[binKey];
+                return jsonObject;
             }
             var viewModelKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == p.ToLower());
             if (viewModelKey == null) throw new NullReferenceException(p);
-            var viewModelValue = htmlHelper.ViewData[viewModelKey];
-            dynamic v = viewModelValue;
-            return (BindableList<P>)v;
+            dynamic viewModelValue = htmlHelper.ViewData[viewModelKey];
+            return (BindableList<P>)viewModelValue;
         }
 
         /// <summary>
@@ -184,31 +174,29 @@ namespace Forms.Mvc.Helpers
         /// </summary>
         public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<HashSet<T>> htmlHelper, Expression<Func<T, List<P>>> expression)
         {
-            var buffer = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            var pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var p = ReflectionUtils.GetLocalPropertyName(expression);
-            if (buffer.ContainsKey(p))
+            if (pathDictionary.ContainsKey(p))
             {
-                return (BindableList<P>)buffer[p];
+                return (BindableList<P>)pathDictionary[p];
             }
             var path = ReflectionUtils.GetFullPropertyName(expression);
-            if (buffer.ContainsKey(path))
+            if (pathDictionary.ContainsKey(path))
             {
-                return (BindableList<P>)buffer[path];
+                return (BindableList<P>)pathDictionary[path];
             }
             var model = GetBindableForModel<T>(htmlHelper);
-            var cache = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var id = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
-            if (cache != null && cache.ContainsKey(id))
+            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            var binKey = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
+            if (unusedBin != null && unusedBin.ContainsKey(binKey))
             {
-                dynamic jsonObject = cache[id];
-                dynamic r = jsonObject;
-                return r;
+                dynamic jsonObject = unusedBin[binKey];
+                return jsonObject;
             }
             var viewModelKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == p.ToLower());
             if (viewModelKey == null) throw new NullReferenceException(p);
-            var viewModelValue = htmlHelper.ViewData[viewModelKey];
-            dynamic v = viewModelValue;
-            return (BindableList<P>)v;
+            dynamic viewModelValue = htmlHelper.ViewData[viewModelKey];
+            return (BindableList<P>)viewModelValue;
         }
 
         /// <summary>

@@ -249,39 +249,38 @@ namespace Forms.Mvc.Helpers
             // The path dictionary is read without a null check, so it must already be in
             // HttpContext.Items under this key before any view calls this helper; if it is
             // missing, the ContainsKey call below throws.
-            var buffer = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+            var pathDictionary = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var p = ReflectionUtils.GetLocalPropertyName(expression);
             // The short property name wins over the full path, so a short key registered for one
             // object also answers for any other property with the same final name.
-            if (buffer.ContainsKey(p))
+            if (pathDictionary.ContainsKey(p))
             {
                 // The cast is unchecked, so a registered entry of a different bindable type throws
                 // InvalidCastException here rather than falling through to the next source.
-                return (BindableList<P>)buffer[p];
+                return (BindableList<P>)pathDictionary[p];
             }
             var path = ReflectionUtils.GetFullPropertyName(expression);
-            if (buffer.ContainsKey(path))
+            if (pathDictionary.ContainsKey(path))
             {
-                return (BindableList<P>)buffer[path];
+                return (BindableList<P>)pathDictionary[path];
             }
             // The model's parsed path is needed only to build the key for the unused JSON bin, so
             // this lookup happens only once both path dictionary checks have missed.
             var model = GetBindableForModel<T>(htmlHelper);
             // Unlike the path dictionary, the unused bin may be absent, and a null bin just skips
             // this step.
-            var cache = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
+            var unusedBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
             // An empty parsed path means the model sits at the root, so the key is the bare path;
             // otherwise the two are joined with a dot, giving for example "Order" + "." + "Lines"
             // = "Order.Lines".
-            var id = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
-            if (cache != null && cache.ContainsKey(id))
+            var binKey = model.ParsedPath != string.Empty ? model.ParsedPath + "." + path : path;
+            if (unusedBin != null && unusedBin.ContainsKey(binKey))
             {
                 // The JSON object goes back through a dynamic return, so converting it to the
                 // declared return type is left to the runtime binder and any failure shows up only
                 // at run time.
-                dynamic jsonObject = cache[id];
-                dynamic r = jsonObject;
-                return r;
+                dynamic jsonObject = unusedBin[binKey];
+                return jsonObject;
             }
             // The key match ignores case through ToLower, and when several view data keys differ
             // only in case, the first one in enumeration order is used.
@@ -289,12 +288,11 @@ namespace Forms.Mvc.Helpers
             // A missing key ends the lookup with the property name as the message, since no source
             // holds a value for it.
             if (viewModelKey == null) throw new NullReferenceException(p);
-            var viewModelValue = htmlHelper.ViewData[viewModelKey];
-            dynamic v = viewModelValue;
+            dynamic viewModelValue = htmlHelper.ViewData[viewModelKey];
             // Going through dynamic allows a user-defined conversion on the stored value's runtime
             // type, where a plain cast from object would allow only a reference or unboxing
             // conversion.
-            return (BindableList<P>)v;
+            return (BindableList<P>)viewModelValue;
         }
         #endregion
 
