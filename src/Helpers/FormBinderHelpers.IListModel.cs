@@ -235,13 +235,12 @@ namespace Forms.Mvc.Helpers
                 // name is used. If several keys differ only in case, the first one enumerated is
                 // taken. With no match, a NullReferenceException is thrown, carrying the local
                 // name as its message.
-                var propertyName = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
+                var viewDataKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
                     ?? throw new NullReferenceException(localName);
                 // Read as dynamic so the cast below can apply a conversion defined on the value's
                 // runtime type, not only a reference cast.
-                dynamic viewData = htmlHelper.ViewData[propertyName];
-                var base64 = (BindableList<P>)viewData;
-                return base64;
+                dynamic value = htmlHelper.ViewData[viewDataKey];
+                return (BindableList<P>)value;
             }
         }
     }

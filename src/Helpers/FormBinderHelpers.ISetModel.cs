@@ -49,11 +49,10 @@ namespace Forms.Mvc.Helpers
             {
                 // Case-insensitive match on the local name only. It throws with that name when no
                 // key matches.
-                var propertyName = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
+                var viewDataKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
                     ?? throw new NullReferenceException(localName);
-                dynamic viewData = htmlHelper.ViewData[propertyName];
-                var base64 = (BindableObject<P>)viewData;
-                return base64;
+                dynamic value = htmlHelper.ViewData[viewDataKey];
+                return (BindableObject<P>)value;
             }
         }
         /// <summary>
@@ -85,11 +84,10 @@ namespace Forms.Mvc.Helpers
             }
             else
             {
-                var propertyName = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
+                var viewDataKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
                     ?? throw new NullReferenceException(localName);
-                dynamic viewData = htmlHelper.ViewData[propertyName];
-                var base64 = (BindableList<P>)viewData;
-                return base64;
+                dynamic value = htmlHelper.ViewData[viewDataKey];
+                return (BindableList<P>)value;
             }
         }
         /// <summary>
@@ -121,11 +119,10 @@ namespace Forms.Mvc.Helpers
             }
             else
             {
-                var propertyName = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
+                var viewDataKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
                     ?? throw new NullReferenceException(localName);
-                dynamic viewData = htmlHelper.ViewData[propertyName];
-                var base64 = (BindableList<P>)viewData;
-                return base64;
+                dynamic value = htmlHelper.ViewData[viewDataKey];
+                return (BindableList<P>)value;
             }
         }
         /// <summary>
@@ -157,11 +154,10 @@ namespace Forms.Mvc.Helpers
             }
             else
             {
-                var propertyName = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
+                var viewDataKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
                     ?? throw new NullReferenceException(localName);
-                dynamic viewData = htmlHelper.ViewData[propertyName];
-                var base64 = (BindableList<P>)viewData;
-                return base64;
+                dynamic value = htmlHelper.ViewData[viewDataKey];
+                return (BindableList<P>)value;
             }
         }
         /// <summary>
@@ -193,11 +189,10 @@ namespace Forms.Mvc.Helpers
             }
             else
             {
-                var propertyName = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
+                var viewDataKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
                     ?? throw new NullReferenceException(localName);
-                dynamic viewData = htmlHelper.ViewData[propertyName];
-                var base64 = (BindableList<P>)viewData;
-                return base64;
+                dynamic value = htmlHelper.ViewData[viewDataKey];
+                return (BindableList<P>)value;
             }
         }
         /// <summary>
@@ -229,11 +224,10 @@ namespace Forms.Mvc.Helpers
             }
             else
             {
-                var propertyName = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
+                var viewDataKey = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localName.ToLower())
                     ?? throw new NullReferenceException(localName);
-                dynamic viewData = htmlHelper.ViewData[propertyName];
-                var base64 = (BindableList<P>)viewData;
-                return base64;
+                dynamic value = htmlHelper.ViewData[viewDataKey];
+                return (BindableList<P>)value;
             }
         }    
 
