@@ -47,11 +47,11 @@ namespace Forms.Mvc.Helpers
             var unusedbindables = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
             // Like the other GetBindableFor overloads, a path missing from the store, or a missing
             // store, goes on to ViewData.
-            dynamic jsonb = unusedOrViewData(htmlHelper, unusedbindables, fullpath, localname);
+            dynamic value = unusedOrViewData(htmlHelper, unusedbindables, fullpath, localname);
             // The conversion from DynamicJsonObject is resolved at runtime through dynamic
             // dispatch. A missing conversion surfaces as a runtime binder error, not a compile
             // error.
-            return (BindableList<T>)jsonb;
+            return (BindableList<T>)value;
         }
 
         /// <summary>
@@ -75,8 +75,8 @@ namespace Forms.Mvc.Helpers
 
             var fullpath = Regex.Replace(ReflectionUtils.GetFullPropertyName(selectorExpression), @"^Model\.", string.Empty);
             var unusedbindables = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            dynamic jsonb = unusedOrViewData(htmlHelper, unusedbindables, fullpath, localname);
-            return (BindableList<T>)jsonb;
+            dynamic value = unusedOrViewData(htmlHelper, unusedbindables, fullpath, localname);
+            return (BindableList<T>)value;
         }
 
         /// <summary>
@@ -188,11 +188,11 @@ namespace Forms.Mvc.Helpers
             // straight to the ViewData fallback.
             if (unusedbindables != null && unusedbindables.ContainsKey(fullbindingPathOfJsonObject))
             {
-                dynamic jsonb = unusedbindables[fullbindingPathOfJsonObject];
+                dynamic json = unusedbindables[fullbindingPathOfJsonObject];
                 // Assigning the dynamic value to a typed local triggers the runtime conversion
                 // into the bindable type.
-                BindableObject<P> jsonobj = jsonb;
-                return jsonobj;
+                BindableObject<P> result = json;
+                return result;
             }
 
             // ViewData keys are compared without regard to case. If several keys differ only by
@@ -206,8 +206,7 @@ namespace Forms.Mvc.Helpers
             dynamic bindable = htmlHelper.ViewData[key];
             // The ViewData value is cast at runtime. A value of another type throws instead of
             // returning null.
-            var bindablec = (BindableObject<P>)(bindable);
-            return bindablec;
+            return (BindableObject<P>)bindable;
         }
 
         /// <summary>
@@ -239,9 +238,9 @@ namespace Forms.Mvc.Helpers
             string fullbindingPathOfJsonObject = (model.ParsedPath != string.Empty) ? model.ParsedPath + "." + fullpath : fullpath;
             if (unusedbindables != null && unusedbindables.ContainsKey(fullbindingPathOfJsonObject))
             {
-                dynamic jsonb = unusedbindables[fullbindingPathOfJsonObject];
-                BindableList<P> jsonobj = jsonb;
-                return jsonobj;
+                dynamic json = unusedbindables[fullbindingPathOfJsonObject];
+                BindableList<P> result = json;
+                return result;
             }
 
             var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localname.ToLower());
@@ -249,8 +248,7 @@ namespace Forms.Mvc.Helpers
                 throw new NullReferenceException(localname);
 
             dynamic bindable = htmlHelper.ViewData[key];
-            var bindablec = (BindableList<P>)(bindable);
-            return bindablec;
+            return (BindableList<P>)bindable;
         }
 
         public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<T> htmlHelper, System.Linq.Expressions.Expression<Func<T, IList<P>>> expression)
@@ -275,9 +273,9 @@ namespace Forms.Mvc.Helpers
             string fullbindingPathOfJsonObject = (model.ParsedPath != string.Empty) ? model.ParsedPath + "." + fullpath : fullpath;
             if (unusedbindables != null && unusedbindables.ContainsKey(fullbindingPathOfJsonObject))
             {
-                dynamic jsonb = unusedbindables[fullbindingPathOfJsonObject];
-                BindableList<P> jsonobj = jsonb;
-                return jsonobj;
+                dynamic json = unusedbindables[fullbindingPathOfJsonObject];
+                BindableList<P> result = json;
+                return result;
             }
 
             var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localname.ToLower());
@@ -285,8 +283,7 @@ namespace Forms.Mvc.Helpers
                 throw new NullReferenceException(localname);
 
             dynamic bindable = htmlHelper.ViewData[key];
-            var bindablec = (BindableList<P>)(bindable);
-            return bindablec;
+            return (BindableList<P>)bindable;
         }
 
         public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<T> htmlHelper, System.Linq.Expressions.Expression<Func<T, IEnumerable<P>>> expression)
@@ -311,9 +308,9 @@ namespace Forms.Mvc.Helpers
             string fullbindingPathOfJsonObject = (model.ParsedPath != string.Empty) ? model.ParsedPath + "." + fullpath : fullpath;
             if (unusedbindables != null && unusedbindables.ContainsKey(fullbindingPathOfJsonObject))
             {
-                dynamic jsonb = unusedbindables[fullbindingPathOfJsonObject];
-                BindableList<P> jsonobj = jsonb;
-                return jsonobj;
+                dynamic json = unusedbindables[fullbindingPathOfJsonObject];
+                BindableList<P> result = json;
+                return result;
             }
 
             var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localname.ToLower());
@@ -321,8 +318,7 @@ namespace Forms.Mvc.Helpers
                 throw new NullReferenceException(localname);
 
             dynamic bindable = htmlHelper.ViewData[key];
-            var bindablec = (BindableList<P>)(bindable);
-            return bindablec;
+            return (BindableList<P>)bindable;
         }
 
         public static BindableList<P> GetBindableFor<T, P>(this HtmlHelper<T> htmlHelper, System.Linq.Expressions.Expression<Func<T, ISet<P>>> expression)
@@ -347,9 +343,9 @@ namespace Forms.Mvc.Helpers
             string fullbindingPathOfJsonObject = (model.ParsedPath != string.Empty) ? model.ParsedPath + "." + fullpath : fullpath;
             if (unusedbindables != null && unusedbindables.ContainsKey(fullbindingPathOfJsonObject))
             {
-                dynamic jsonb = unusedbindables[fullbindingPathOfJsonObject];
-                BindableList<P> jsonobj = jsonb;
-                return jsonobj;
+                dynamic json = unusedbindables[fullbindingPathOfJsonObject];
+                BindableList<P> result = json;
+                return result;
             }
 
             var key = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == localname.ToLower());
@@ -357,8 +353,7 @@ namespace Forms.Mvc.Helpers
                 throw new NullReferenceException(localname);
 
             dynamic bindable = htmlHelper.ViewData[key];
-            var bindablec = (BindableList<P>)(bindable);
-            return bindablec;
+            return (BindableList<P>)bindable;
         }
 
         #region List
