@@ -23,21 +23,19 @@ namespace Forms.Mvc.Helpers
             var bindedItems = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var partial = bindedItems.ContainsKey(expression.GetLocalPropertyName()) ? expression.GetLocalPropertyName() : expression.GetFullPropertyName();
             if (bindedItems.ContainsKey(partial)) return (BindableObject<P>)bindedItems[partial];
-            var fullpath = htmlHelper.GetBindableForModel();
+            var bindableModel = htmlHelper.GetBindableForModel();
             var unUsedItems = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var alldot = fullpath.ParsedPath != String.Empty ? fullpath.ParsedPath + "." : "";
-            var key = alldot + partial;
+            var prefix = bindableModel.ParsedPath != String.Empty ? bindableModel.ParsedPath + "." : "";
+            var key = prefix + partial;
             if (unUsedItems != null && unUsedItems.ContainsKey(key))
             {
                 dynamic unused = unUsedItems[key];
-                BindableObject<P> ext = unused;
-                return ext;
+                return unused;
             }
             var targetElement = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == expression.GetLocalPropertyName().ToLower());
             if (targetElement == null) throw new NullReferenceException(expression.GetLocalPropertyName());
             var p = htmlHelper.ViewData[targetElement];
-            BindableObject<P> exp = (BindableObject<P>)(dynamic)p;
-            return exp;
+            return (BindableObject<P>)(dynamic)p;
         }
 
         /// <summary>
@@ -50,21 +48,19 @@ namespace Forms.Mvc.Helpers
             var bindedItems = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var partial = bindedItems.ContainsKey(expression.GetLocalPropertyName()) ? expression.GetLocalPropertyName() : expression.GetFullPropertyName();
             if (bindedItems.ContainsKey(partial)) return (BindableList<P>)bindedItems[partial];
-            var fullpath = htmlHelper.GetBindableForModel();
+            var bindableModel = htmlHelper.GetBindableForModel();
             var unUsedItems = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var alldot = fullpath.ParsedPath != String.Empty ? fullpath.ParsedPath + "." : "";
-            var key = alldot + partial;
+            var prefix = bindableModel.ParsedPath != String.Empty ? bindableModel.ParsedPath + "." : "";
+            var key = prefix + partial;
             if (unUsedItems != null && unUsedItems.ContainsKey(key))
             {
                 dynamic unused = unUsedItems[key];
-                BindableList<P> ext = unused;
-                return ext;
+                return unused;
             }
             var targetElement = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == expression.GetLocalPropertyName().ToLower());
             if (targetElement == null) throw new NullReferenceException(expression.GetLocalPropertyName());
             var p = htmlHelper.ViewData[targetElement];
-            BindableList<P> exp = (BindableList<P>)(dynamic)p;
-            return exp;
+            return (BindableList<P>)(dynamic)p;
         }
 
         /// <summary>
@@ -77,21 +73,19 @@ namespace Forms.Mvc.Helpers
             var bindedItems = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var partial = bindedItems.ContainsKey(expression.GetLocalPropertyName()) ? expression.GetLocalPropertyName() : expression.GetFullPropertyName();
             if (bindedItems.ContainsKey(partial)) return (BindableList<P>)bindedItems[partial];
-            var fullpath = htmlHelper.GetBindableForModel();
+            var bindableModel = htmlHelper.GetBindableForModel();
             var unUsedItems = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var alldot = fullpath.ParsedPath != String.Empty ? fullpath.ParsedPath + "." : "";
-            var key = alldot + partial;
+            var prefix = bindableModel.ParsedPath != String.Empty ? bindableModel.ParsedPath + "." : "";
+            var key = prefix + partial;
             if (unUsedItems != null && unUsedItems.ContainsKey(key))
             {
                 dynamic unused = unUsedItems[key];
-                BindableList<P> ext = unused;
-                return ext;
+                return unused;
             }
             var targetElement = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == expression.GetLocalPropertyName().ToLower());
             if (targetElement == null) throw new NullReferenceException(expression.GetLocalPropertyName());
             var p = htmlHelper.ViewData[targetElement];
-            BindableList<P> exp = (BindableList<P>)(dynamic)p;
-            return exp;
+            return (BindableList<P>)(dynamic)p;
         }
 
         /// <summary>
@@ -103,21 +97,19 @@ namespace Forms.Mvc.Helpers
             var bindedItems = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var partial = bindedItems.ContainsKey(expression.GetLocalPropertyName()) ? expression.GetLocalPropertyName() : expression.GetFullPropertyName();
             if (bindedItems.ContainsKey(partial)) return (BindableList<P>)bindedItems[partial];
-            var fullpath = htmlHelper.GetBindableForModel();
+            var bindableModel = htmlHelper.GetBindableForModel();
             var unUsedItems = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var alldot = fullpath.ParsedPath != String.Empty ? fullpath.ParsedPath + "." : "";
-            var key = alldot + partial;
+            var prefix = bindableModel.ParsedPath != String.Empty ? bindableModel.ParsedPath + "." : "";
+            var key = prefix + partial;
             if (unUsedItems != null && unUsedItems.ContainsKey(key))
             {
                 dynamic unused = unUsedItems[key];
-                BindableList<P> ext = unused;
-                return ext;
+                return unused;
             }
             var targetElement = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == expression.GetLocalPropertyName().ToLower());
             if (targetElement == null) throw new NullReferenceException(expression.GetLocalPropertyName());
             var p = htmlHelper.ViewData[targetElement];
-            BindableList<P> exp = (BindableList<P>)(dynamic)p;
-            return exp;
+            return (BindableList<P>)(dynamic)p;
         }
 
         /// <summary>
@@ -128,21 +120,19 @@ namespace Forms.Mvc.Helpers
             var bindedItems = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var partial = bindedItems.ContainsKey(expression.GetLocalPropertyName()) ? expression.GetLocalPropertyName() : expression.GetFullPropertyName();
             if (bindedItems.ContainsKey(partial)) return (BindableList<P>)bindedItems[partial];
-            var fullpath = htmlHelper.GetBindableForModel();
+            var bindableModel = htmlHelper.GetBindableForModel();
             var unUsedItems = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var alldot = fullpath.ParsedPath != String.Empty ? fullpath.ParsedPath + "." : "";
-            var key = alldot + partial;
+            var prefix = bindableModel.ParsedPath != String.Empty ? bindableModel.ParsedPath + "." : "";
+            var key = prefix + partial;
             if (unUsedItems != null && unUsedItems.ContainsKey(key))
             {
                 dynamic unused = unUsedItems[key];
-                BindableList<P> ext = unused;
-                return ext;
+                return unused;
             }
             var targetElement = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == expression.GetLocalPropertyName().ToLower());
             if (targetElement == null) throw new NullReferenceException(expression.GetLocalPropertyName());
             var p = htmlHelper.ViewData[targetElement];
-            BindableList<P> exp = (BindableList<P>)(dynamic)p;
-            return exp;
+            return (BindableList<P>)(dynamic)p;
         }
 
         /// <summary>
@@ -153,21 +143,19 @@ namespace Forms.Mvc.Helpers
             var bindedItems = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
             var partial = bindedItems.ContainsKey(expression.GetLocalPropertyName()) ? expression.GetLocalPropertyName() : expression.GetFullPropertyName();
             if (bindedItems.ContainsKey(partial)) return (BindableList<P>)bindedItems[partial];
-            var fullpath = htmlHelper.GetBindableForModel();
+            var bindableModel = htmlHelper.GetBindableForModel();
             var unUsedItems = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
-            var alldot = fullpath.ParsedPath != String.Empty ? fullpath.ParsedPath + "." : "";
-            var key = alldot + partial;
+            var prefix = bindableModel.ParsedPath != String.Empty ? bindableModel.ParsedPath + "." : "";
+            var key = prefix + partial;
             if (unUsedItems != null && unUsedItems.ContainsKey(key))
             {
                 dynamic unused = unUsedItems[key];
-                BindableList<P> ext = unused;
-                return ext;
+                return unused;
             }
             var targetElement = htmlHelper.ViewData.Keys.FirstOrDefault(f => f.ToLower() == expression.GetLocalPropertyName().ToLower());
             if (targetElement == null) throw new NullReferenceException(expression.GetLocalPropertyName());
             var p = htmlHelper.ViewData[targetElement];
-            BindableList<P> exp = (BindableList<P>)(dynamic)p;
-            return exp;
+            return (BindableList<P>)(dynamic)p;
         }
 
         /// <summary>

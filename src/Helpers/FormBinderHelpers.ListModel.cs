@@ -259,13 +259,13 @@ namespace Forms.Mvc.Helpers {
             // BindableList<P>, an InvalidCastException is thrown rather than falling through to
             // the other sources.
             if (bindedItems.ContainsKey(partial)) return (BindableList<P>)bindedItems[partial];
-            var fullpath = htmlHelper.GetBindableForModel();
+            var bindableModel = htmlHelper.GetBindableForModel();
             var unUsedItems = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
             // The dot is added only when the model path is non-empty, so a root model gives a bare
             // key. For example, path "Orders" and partial "Lines" give "Orders.Lines", and an
             // empty path gives "Lines".
-            var alldot = fullpath.ParsedPath != String.Empty ? fullpath.ParsedPath + "." : "";
-            var key = alldot + partial;
+            var prefix = bindableModel.ParsedPath != String.Empty ? bindableModel.ParsedPath + "." : "";
+            var key = prefix + partial;
             // The leftover bin is optional. When it is absent or lacks the key, lookup moves on to
             // view data.
             if (unUsedItems != null && unUsedItems.ContainsKey(key))
@@ -274,8 +274,7 @@ namespace Forms.Mvc.Helpers {
                 // The conversion from DynamicJsonObject is bound at runtime through dynamic. A
                 // failed conversion surfaces as a runtime binder exception, not as a compile
                 // error.
-                BindableList<P> ext = unused;
-                return ext;
+                return unused;
             }
             // View data keys are matched without regard to case, using the local name only and
             // never the full path. When several keys differ only by case, the first one in
@@ -287,8 +286,7 @@ namespace Forms.Mvc.Helpers {
             var p = htmlHelper.ViewData[targetElement];
             // The dynamic cast lets a user-defined conversion on the stored value's runtime type
             // take part, so the value need not already be a BindableList<P>.
-            BindableList<P> exp = (BindableList<P>)(dynamic)p;
-            return exp;
+            return (BindableList<P>)(dynamic)p;
         }
 
         #endregion List
