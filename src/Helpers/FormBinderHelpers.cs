@@ -307,7 +307,7 @@ namespace Forms.Mvc.Helpers
 			// The dictionary must already have been stored in HttpContext.Items under this exact
 			// key earlier in the request. The "as" cast yields null if a different type is stored
 			// there.
-			IDictionary<string, IBindable> _bindabBin = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+			IDictionary<string, IBindable> bindables = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
 			if (selectorExpression == null)
 				throw new ArgumentNullException("selectorExpression");
 
@@ -322,7 +322,7 @@ namespace Forms.Mvc.Helpers
 
 			// This method has no fallback. An unregistered name makes the indexer throw
 			// KeyNotFoundException.
-			return _bindabBin[key].OnChangeEvent;
+			return bindables[key].OnChangeEvent;
 		}
 
 
@@ -332,7 +332,7 @@ namespace Forms.Mvc.Helpers
 		/// </summary>
 		public static BindableObject<T> GetBindableFor<T>(this HtmlHelper htmlHelper, Expression<Func<T>> selectorExpression)
 		{
-			IDictionary<string, IBindable> _bindabBin = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+			IDictionary<string, IBindable> bindables = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
 			if (selectorExpression == null)
 				throw new ArgumentNullException("selectorExpression");
 
@@ -343,8 +343,8 @@ namespace Forms.Mvc.Helpers
 
 			// The short member-name key wins whenever it is present, even if the selector was a
 			// nested path.
-			if (_bindabBin.ContainsKey(key))
-				return _bindabBin[key] as BindableObject<T>;
+			if (bindables.ContainsKey(key))
+				return bindables[key] as BindableObject<T>;
 			// The fallback key is the full property path without its leading "Model.", e.g.
 			// Model.Address.City gives Address.City.
 			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
@@ -364,7 +364,7 @@ namespace Forms.Mvc.Helpers
 		/// </summary>
 		public static BindableList<T> GetBindableFor<T>(this HtmlHelper htmlHelper, Expression<Func<List<T>>> selectorExpression)
 		{
-			IDictionary<string, IBindable> _bindabBin = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+			IDictionary<string, IBindable> bindables = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
 			if (selectorExpression == null)
 				throw new ArgumentNullException("selectorExpression");
 
@@ -373,8 +373,8 @@ namespace Forms.Mvc.Helpers
 				throw new ArgumentException("The body must be a member expression");
 			string key = me.Member.Name;
 
-			if (_bindabBin.ContainsKey(key))
-				return _bindabBin[key] as BindableList<T>;
+			if (bindables.ContainsKey(key))
+				return bindables[key] as BindableList<T>;
 			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
 			// The dynamic cast is needed for the same reason as in the scalar overload. The target
@@ -388,7 +388,7 @@ namespace Forms.Mvc.Helpers
 		/// </summary>
 		public static BindableList<T> GetBindableFor<T>(this HtmlHelper htmlHelper, Expression<Func<HashSet<T>>> selectorExpression)
 		{
-			IDictionary<string, IBindable> _bindabBin = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+			IDictionary<string, IBindable> bindables = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
 			if (selectorExpression == null)
 				throw new ArgumentNullException("selectorExpression");
 
@@ -397,8 +397,8 @@ namespace Forms.Mvc.Helpers
 				throw new ArgumentException("The body must be a member expression");
 			string key = me.Member.Name;
 
-			if (_bindabBin.ContainsKey(key))
-				return _bindabBin[key] as BindableList<T>;
+			if (bindables.ContainsKey(key))
+				return bindables[key] as BindableList<T>;
 			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
 			return (BindableList<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
@@ -411,7 +411,7 @@ namespace Forms.Mvc.Helpers
 		/// </summary>
 		public static BindableList<T> GetBindableFor<T>(this HtmlHelper htmlHelper, Expression<Func<ICollection<T>>> selectorExpression)
 		{
-			IDictionary<string, IBindable> _bindabBin = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+			IDictionary<string, IBindable> bindables = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
 			if (selectorExpression == null)
 				throw new ArgumentNullException("selectorExpression");
 
@@ -420,8 +420,8 @@ namespace Forms.Mvc.Helpers
 				throw new ArgumentException("The body must be a member expression");
 			string key = me.Member.Name;
 
-			if (_bindabBin.ContainsKey(key))
-				return _bindabBin[key] as BindableList<T>;
+			if (bindables.ContainsKey(key))
+				return bindables[key] as BindableList<T>;
 			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
 			return (BindableList<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
@@ -434,7 +434,7 @@ namespace Forms.Mvc.Helpers
 		/// </summary>
 		public static BindableList<T> GetBindableFor<T>(this HtmlHelper htmlHelper, Expression<Func<IEnumerable<T>>> selectorExpression)
 		{
-			IDictionary<string, IBindable> _bindabBin = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+			IDictionary<string, IBindable> bindables = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
 			if (selectorExpression == null)
 				throw new ArgumentNullException("selectorExpression");
 
@@ -443,8 +443,8 @@ namespace Forms.Mvc.Helpers
 				throw new ArgumentException("The body must be a member expression");
 			string key = me.Member.Name;
 
-			if (_bindabBin.ContainsKey(key))
-				return _bindabBin[key] as BindableList<T>;
+			if (bindables.ContainsKey(key))
+				return bindables[key] as BindableList<T>;
 			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
 			return (BindableList<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
@@ -455,7 +455,7 @@ namespace Forms.Mvc.Helpers
 		/// </summary>
 		public static BindableList<T> GetBindableFor<T>(this HtmlHelper htmlHelper, Expression<Func<IList<T>>> selectorExpression)
 		{
-			IDictionary<string, IBindable> _bindabBin = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+			IDictionary<string, IBindable> bindables = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
 			if (selectorExpression == null)
 				throw new ArgumentNullException("selectorExpression");
 
@@ -464,8 +464,8 @@ namespace Forms.Mvc.Helpers
 				throw new ArgumentException("The body must be a member expression");
 			string key = me.Member.Name;
 
-			if (_bindabBin.ContainsKey(key))
-				return _bindabBin[key] as BindableList<T>;
+			if (bindables.ContainsKey(key))
+				return bindables[key] as BindableList<T>;
 			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
 			return (BindableList<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
@@ -476,7 +476,7 @@ namespace Forms.Mvc.Helpers
 		/// </summary>
 		public static BindableList<T> GetBindableFor<T>(this HtmlHelper htmlHelper, Expression<Func<ISet<T>>> selectorExpression)
 		{
-			IDictionary<string, IBindable> _bindabBin = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
+			IDictionary<string, IBindable> bindables = htmlHelper.ViewContext.HttpContext.Items["_bindablePathDictionary"] as IDictionary<string, IBindable>;
 			if (selectorExpression == null)
 				throw new ArgumentNullException("selectorExpression");
 
@@ -485,8 +485,8 @@ namespace Forms.Mvc.Helpers
 				throw new ArgumentException("The body must be a member expression");
 			string key = me.Member.Name;
 
-			if (_bindabBin.ContainsKey(key))
-				return _bindabBin[key] as BindableList<T>;
+			if (bindables.ContainsKey(key))
+				return bindables[key] as BindableList<T>;
 			key = Regex.Replace(selectorExpression.GetFullPropertyName(), @"^Model\.", string.Empty);
 			IDictionary<string, DynamicJsonObject> _unusedBindabBin = htmlHelper.ViewContext.HttpContext.Items["_unusedBindabBin"] as IDictionary<string, DynamicJsonObject>;
 			return (BindableList<T>)unusedOrViewData(htmlHelper, _unusedBindabBin, key, me.Member.Name);
