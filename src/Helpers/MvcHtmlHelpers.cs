@@ -38,8 +38,7 @@ namespace Forms.Mvc.Helpers
         {
             if (helper.ViewContext.FormContext == null)
             {
-                var contect = new FormContext();
-                helper.ViewContext.FormContext = contect;
+                helper.ViewContext.FormContext = new FormContext();
             }
         }
 
@@ -230,12 +229,12 @@ namespace Forms.Mvc.Helpers
         /// <summary>
         /// Get a unique name for the class in page. It should be used by Selector class in JsOptions for Js Selector.
         /// </summary>
-        /// <param name="classs"></param>
+        /// <param name="className"></param>
         /// <returns></returns>
-        private static string GetClassItemName(string classs)
+        private static string GetClassItemName(string className)
         {
             // Example: "btn" gives "_classDic_btn".
-            return string.Format("{0}_{1}", _classDictionary, classs);
+            return string.Format("{0}_{1}", _classDictionary, className);
         }
 
         /// <summary>
