@@ -14,8 +14,7 @@ namespace Forms.Mvc.Helpers
         public static Mvc.FormBinders.ElementRenderer<BindableObject<TModel>, TModel> GetRenderer<TModel>(this HtmlHelper<BindableObject<TModel>> htmlHelper)
         {
             var modelBindable = htmlHelper.ViewData.Model;
-            var renderer = new FormBinders.ElementRenderer<BindableObject<TModel>, TModel>(htmlHelper, modelBindable.MappingStore, modelBindable);
-            return renderer;
+            return new FormBinders.ElementRenderer<BindableObject<TModel>, TModel>(htmlHelper, modelBindable.MappingStore, modelBindable);
         }
 
         public static Func<TModel, Mvc.FormBinders.ElementRenderer<BindableList<TModel>, TModel>> ConfigureRenderer<TModel>(this HtmlHelper<BindableList<TModel>> htmlHelper, Action<FormBinders.ElementRenderer<BindableList<TModel>, TModel>> options)

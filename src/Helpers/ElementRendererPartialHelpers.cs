@@ -74,9 +74,8 @@ namespace Forms.Mvc.Helpers
             try
             {
                 var controllerContext = renderer.Html.ViewContext.Controller.ControllerContext;
-                ViewDataDictionary viewDataDictionary = null;
                 var model = renderer.Bindables.Single(q => q.IsModel);
-                viewDataDictionary = new ViewDataDictionary<IBindable>(model);
+                var viewDataDictionary = new ViewDataDictionary<IBindable>(model);
                 bindingContext.Add("model", model);
 
                 var tempData = renderer.Html.ViewContext.TempData;
