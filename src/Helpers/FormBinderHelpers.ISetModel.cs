@@ -12,8 +12,6 @@ namespace Forms.Mvc.Helpers
 {
     public static partial class FormBinderHelpers
     {
-        #region BindForForm
-
         /// <summary>
         /// Set-model overload for a single non-collection property. It runs the same lookup order
         /// as the list overloads but returns a BindableObject&lt;P&gt;.
@@ -288,7 +286,6 @@ namespace Forms.Mvc.Helpers
             // conversion.
             return (BindableList<P>)viewModelValue;
         }
-        #endregion
 
     }
 }
